@@ -1,0 +1,9 @@
+namespace Engage
+{
+    public partial class Default
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+
+        protected global::System.Web.UI.WebControls.LinkButton idnLogOff;
+    }
+}

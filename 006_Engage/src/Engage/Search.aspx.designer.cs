@@ -1,0 +1,7 @@
+namespace Engage
+{
+    public partial class Search
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlInputHidden promptFormKey;
+    }
+}

@@ -1,0 +1,44 @@
+namespace Wellato.ProfileLib
+{
+    /// <summary>
+    /// These enums have no explicit numbers and count from 0 in declaration order. Inserting or
+    /// reordering members shifts any integers already stored or sent.
+    /// </summary>
+    public enum ProfileStatus
+    {
+        Active,
+        Inactive
+    }
+
+    public enum HistoryRecordType
+	{
+        Lookup,
+        Trigger
+	}
+
+    public enum SpecialRequestSource
+    {
+        norreRio,
+        eNgage
+	}
+
+    public enum TypeOfStay
+    {
+        Past,
+        Current,
+        Pending,
+        Future
+	}
+
+    public enum SearchFilterType
+    {
+        [System.Runtime.Serialization.EnumMember(Value = "Network")]
+        Network,
+
+        [System.Runtime.Serialization.EnumMember(Value = "System")]
+        System,
+
+        [System.Runtime.Serialization.EnumMember(Value = "Hotel")]
+        Hotel
+    }
+}
