@@ -18,7 +18,13 @@ namespace PromptService.ServiceModel
         UnknownRulset,
         UnknownRule,
         Error,
-        InvalidData
+        InvalidData,
+
+        // Names PromptService uses for the same values.
+        OK = Success,
+        Failed = Failure,
+        Exception = Error,
+        InvalidParameters = InvalidData
     }
 
 
@@ -28,7 +34,9 @@ namespace PromptService.ServiceModel
     public enum PromptResponseStatus
     {
         Success,
-        Failed
+        Failed,
+        NotFound,
+        OK = Success
     }
 
     [Route("/v1/status", "GET")]

@@ -179,5 +179,12 @@ namespace Wellato.PromptLib
             get { return _EngageVersion; }
             set { _EngageVersion = value; }
         }
+        string _ErrorMessage;
+
+        public string ErrorMessage
+        {
+            get { return _ErrorMessage; }
+            set { _ErrorMessage = value; }
+        }
     }
 }

@@ -36,6 +36,7 @@ namespace Wellato.PromptLib
     Favorable = 1,
     Neutral = 2,
     Dissatisfied = 3,
-    Angry = 4
+    Angry = 4,
+    PositiveReaction = Favorable
   }
 }

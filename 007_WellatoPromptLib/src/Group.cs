@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GuestProfileLib;
 
 namespace Wellato.PromptLib {
     /// <summary>

@@ -74,6 +74,13 @@ namespace Wellato.PromptLib
             get { return _Validator; }
             set { _Validator = value; }
         }
+        string _ValidatorPattern;
+
+        public string ValidatorPattern
+        {
+            get { return _ValidatorPattern; }
+            set { _ValidatorPattern = value; }
+        }
         Reason _Basis;
 
         public Reason Basis

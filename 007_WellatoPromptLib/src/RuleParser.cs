@@ -65,7 +65,7 @@ namespace Wellato.PromptLib
 
       var cr = compiler.CompileAssemblyFromSource(compilerParms, rules);
 
-      var buildStatus = cr.Errors.Count != 0 ?
+      var buildStatus = cr.Errors.HasErrors ?
         new BuildStatus
         {
           Success = false,

@@ -189,14 +189,16 @@ namespace PromptAdmin.UI
 
     protected void DoUpdatePassword(global::ServiceStack.JsonServiceClient sso)
     {
-      HttpCookie ssoCookie = Request.Cookies["SSOSession"];
+      // A temporary password signs in without the cookie; its session waits in the session state.
+      HttpCookie ssoCookie = Request.Cookies["SSOSession"] ?? (Session["session"] is Wellato.SSO.Session pending
+        ? new HttpCookie("SSOSession", pending.SessionId.ToString()) { Domain = domain, Path = "/", Expires = pending.SessionExpiration } : null);
 
       if (ssoCookie != null && !string.IsNullOrEmpty(ssoCookie.Value) && ssoCookie.Value != Guid.Empty.ToString())
       {
         SSOResponse ssr;
         try
         {
-          ssr = sso.Post<SSOResponse>(new UpdatePassword
+          ssr = sso.Put<SSOResponse>(new UpdatePassword
           {
             ApplicationId = (sig == null ? Global.SSOApp.Id : sig.SigningId),
             Credentials = new PasswordCredentials

@@ -10,6 +10,7 @@ using GuestProfileService.ServiceModel;
 using Wellato.ProfileLib;
 using System.Linq;
 using Group = Wellato.PromptLib.Group;
+using Rule = Wellato.PromptLib.Rule;
 using HistoryRecord = GuestProfileService.ServiceModel.HistoryRecord;
 using HistorySummary = GuestProfileService.ServiceModel.HistorySummary;
 using AgentTimeline = GuestProfileService.ServiceModel.AgentTimeline;
@@ -2028,6 +2029,14 @@ WHERE r.Active=1 and o.Active=1";
                 log.Error(String.Format("Could not log Search History; subscriberId1:{0} subscriberId2:{1}", subscriberId1, subscriberId2), ex);
             }
             return result;
+        }
+
+        /// <summary>
+        /// The form GuestProfileService calls; the SSO session id is not part of the record.
+        /// </summary>
+        public bool SetSearchHistory(Wellato.ProfileLib.SearchCriteria req, List<Wellato.ProfileLib.Profile> results, Wellato.ProfileLib.HistoryRecordType searchRecordType, string userId, Guid sessionId, int? searchGroupId, ref int fk_history, string searchWellatoPropertyId = null, string requestorWellatoPropertyId = null, string subscriberId = null, string subscriberId2 = null, long? latencyMs = null)
+        {
+            return SetSearchHistory(req, results, searchRecordType, userId, searchGroupId, out fk_history, searchWellatoPropertyId, requestorWellatoPropertyId, subscriberId, subscriberId2, latencyMs);
         }
 
         public List<HistoryRecord> GetSearchHistory(string groupId, string ssoUserId, string searchType, string recordType, DateTime? startDate, DateTime? endDate, int resultCount, string requestOrigin)

@@ -579,7 +579,12 @@ namespace GuestProfileService.ServiceModel
     {
         Success,
         NoProfile,
-        NoSubscription
+        NoSubscription,
+
+        // Names GuestProfileService uses for the same values.
+        ProfilesRetrieved = Success,
+        Pending = NoProfile,
+        UnknownSubscriber = NoSubscription
     }
 
     [BsonIgnoreExtraElementsAttribute]
@@ -606,6 +611,7 @@ namespace GuestProfileService.ServiceModel
         public int TimeoutMinutes { get; set; }
         public DateTime LastContact { get; set; }
         public Guid SubscriptionID { get; set; }
+        public Wellato.SSO.Session SSOSession { get; set; }
     }
 
     /// <summary>

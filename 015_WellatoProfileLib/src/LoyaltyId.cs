@@ -139,5 +139,15 @@ namespace Wellato.ProfileLib
         }
 
 
-    }
+    
+        public System.DateTime StartDate { get; set; }
+
+        public System.DateTime ExpirationDate { get; set; }
+
+        public System.DateTime LevelChangedDate { get; set; }
+
+        public int NightsToNextLevel { get; set; }
+
+        public int LifetimeStays { get; set; }
+}
 }

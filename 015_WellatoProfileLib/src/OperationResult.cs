@@ -27,6 +27,7 @@ namespace Wellato.ProfileLib
 		[EnumMember]
 		NotAuthorized,
 		[EnumMember]
-		Error
+		Error,
+		Forbidden = NotAuthorized
 	}
 }

@@ -13,13 +13,15 @@ namespace Wellato.ProfileLib
     public enum HistoryRecordType
 	{
         Lookup,
-        Trigger
+        Trigger,
+        Search
 	}
 
     public enum SpecialRequestSource
     {
         norreRio,
-        eNgage
+        eNgage,
+        Wellato = eNgage
 	}
 
     public enum TypeOfStay
@@ -27,7 +29,9 @@ namespace Wellato.ProfileLib
         Past,
         Current,
         Pending,
-        Future
+        Future,
+        Stay,
+        PreRegistered
 	}
 
     public enum SearchFilterType
@@ -39,6 +43,18 @@ namespace Wellato.ProfileLib
         System,
 
         [System.Runtime.Serialization.EnumMember(Value = "Hotel")]
-        Hotel
+        Hotel,
+
+        [System.Runtime.Serialization.EnumMember(Value = "MergeTree")]
+        MergeTree
+    }
+
+    /// <summary>
+    /// Which kind of reference number a reservation search carries: the CRM's own or the PMS's.
+    /// </summary>
+    public enum SearchIdType
+    {
+        Internal,
+        PMS
     }
 }

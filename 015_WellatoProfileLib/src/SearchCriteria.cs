@@ -196,6 +196,15 @@ namespace Wellato.ProfileLib
 		[EnumMember(Value = "Membership")]
 		Membership = 4,
 		[EnumMember(Value = "Name")]
-		Name = 5
+		Name = 5,
+
+		// Names the services and the DAL use for the same searches.
+		Id = Profile,
+		ProfileId = Profile,
+		EmailOrName = Email,
+		PhoneOrName = Phone,
+		MemberId = Membership,
+		MembershipId = Membership,
+		NameAndZip = Name
 	}
 }

@@ -9,6 +9,7 @@ using System.Web.Hosting;
 using Wellato.EngageDAL;
 using Wellato.PromptLib;
 using log4net;
+using BuildResults = Wellato.PromptLib.RuleParser.BuildStatus;
 
 namespace PromptService.ServiceInterface
 {

@@ -24,6 +24,10 @@ using Microsoft.IdentityModel.Tokens;
 using Wellato.ProfileDAL;
 using MongoDB.Bson;
 using PromptService.ServiceModel;
+using Group = Wellato.PromptLib.Group;
+using Status = PromptService.ServiceModel.Status;
+using RegisterFormKey = PromptService.ServiceModel.RegisterFormKey;
+using OperationStatus = PromptService.ServiceModel.OperationStatus;
 
 namespace PromptService.ServiceInterface
 {

@@ -881,7 +881,7 @@ namespace GuestProfileService.ServiceInterface
             int fk_history = 0;
 			if (profileDal != null && Authenticate(Request.Headers["Authorization"]))
             {
-                List<Profile> profiles = profileDal.GetProfiles(request.CustomerIds, ref fk_history);
+                List<Profile> profiles = profileDal.GetProfiles(request.CustomerIds, out fk_history);
                 return new GuestRequestResults { HistoryId = fk_history, Results = profiles, Success = (profiles.Count == 0) ? false : true };
             }
             else

@@ -1,5 +1,4 @@
 using Wellato.SSO;
-using GuestProfileLib;
 using GuestProfileService.ServiceModel;
 using Microsoft.IdentityModel.Tokens;
 using ServiceStack;

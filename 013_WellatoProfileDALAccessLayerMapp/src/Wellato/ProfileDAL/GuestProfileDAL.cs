@@ -13,7 +13,6 @@ using log4net;
 using System.Configuration;
 using Wellato.ProfileDAL.AccessLayerMappers;
 using System.Collections;
-using Wellato.PromptDAL;
 
 namespace Wellato.ProfileDAL
 {
@@ -828,7 +827,7 @@ namespace Wellato.ProfileDAL
             }
         }
 
-        public void LoadGuestSummary(Profile profile, Wellato.EngageDAL.EngageDAL engageDal, GroupPropertyInfo groupInfo, DateTime? startDate, Stopwatch timer = null, long currentTimestamp = 0)
+        public void LoadGuestSummary(Profile profile, Wellato.EngageDAL.EngageDAL engageDal, GroupPropertyInfo groupInfo, DateTime? startDate = null, Stopwatch timer = null, long currentTimestamp = 0)
         {
             var bannerConfigs = engageDal.GetBannerConfigs(groupInfo.CurrentGroupInfo.GroupId);
             if (timer != null) log.DebugFormat("Got {0} BannerConfigs: {1} ms.", bannerConfigs.Count, timer.ElapsedMilliseconds - currentTimestamp);

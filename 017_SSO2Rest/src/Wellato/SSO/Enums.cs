@@ -72,7 +72,9 @@ namespace Wellato.SSO
 
         ExpiredPassword,
 
-        AccountDisabled
+        AccountDisabled,
+
+        PasswordUpdateRequired
     }
 
     [DataContract]

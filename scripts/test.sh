@@ -1,0 +1,9 @@
+#!/bin/bash
+# One command for CI and developers: install, build, start the replacements the tests use, run all tests.
+set -e
+ROOT="$(cd "$(dirname "$0")/.." && pwd)"
+export MONO_IOMAP=all
+"$ROOT/scripts/install.sh"
+"$ROOT/scripts/build.sh"
+"$ROOT/scripts/services.sh" start
+dotnet test "$ROOT/tests/Tests.csproj" --nologo --no-build
