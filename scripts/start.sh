@@ -8,4 +8,5 @@ if [ "$1" = "stop" ]; then "$ROOT/scripts/web.sh" stop; "$ROOT/scripts/services.
 "$ROOT/scripts/install.sh"
 "$ROOT/scripts/build.sh"
 "$ROOT/scripts/services.sh" start
+"$ROOT/scripts/sso-apps.sh"
 "$ROOT/scripts/web.sh" start

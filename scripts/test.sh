@@ -6,4 +6,5 @@ export MONO_IOMAP=all
 "$ROOT/scripts/install.sh"
 "$ROOT/scripts/build.sh"
 "$ROOT/scripts/services.sh" start
+"$ROOT/scripts/sso-apps.sh"
 dotnet test "$ROOT/tests/Tests.csproj" --nologo --no-build
