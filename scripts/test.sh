@@ -7,4 +7,5 @@ export MONO_IOMAP=all
 "$ROOT/scripts/build.sh"
 "$ROOT/scripts/services.sh" start
 "$ROOT/scripts/sso-apps.sh"
+"$ROOT/scripts/web.sh" start
 dotnet test "$ROOT/tests/Tests.csproj" --nologo --no-build

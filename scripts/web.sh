@@ -7,7 +7,8 @@ mkdir -p "$RUN" "$ROOT/.run/logs"
 # name  nginx-port  fastcgi-port  site folder
 APPS="PromptService 8081 9081 014_PromptService
 GuestProfileService 8082 9082 016_GuestProfileService
-PromptAdminUI 8083 9083 009_PromptAdminUI"
+PromptAdminUI 8083 9083 009_PromptAdminUI
+Engage 8084 9084 006_Engage"
 
 stop() {
   [ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null

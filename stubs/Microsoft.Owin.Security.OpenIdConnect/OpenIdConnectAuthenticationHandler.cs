@@ -7,6 +7,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Claims;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
@@ -29,6 +30,22 @@ namespace Microsoft.Owin.Security.OpenIdConnect
         {
             this.backchannel = backchannel;
             this.logger = logger;
+        }
+
+        // The configuration is read at the start of each request and waited for on the request's thread: Mono's ASP.NET
+        // neither waits for the work left to the end of the request (where challenges and sign-outs need it) nor keeps
+        // the request's context when a stage of the pipeline finishes on another thread.
+        protected override Task InitializeCoreAsync()
+        {
+            try
+            {
+                Task.Run(() => Options.ConfigurationManager.GetConfigurationAsync(CancellationToken.None)).GetAwaiter().GetResult();
+            }
+            catch (Exception exception)
+            {
+                logger.WriteError("The OpenID Connect configuration could not be read", exception);
+            }
+            return Task.FromResult(0);
         }
 
         protected override async Task ApplyResponseChallengeAsync()
