@@ -27,8 +27,10 @@ fi
 
 mkdir -p "$DIR"
 chmod 700 "$DIR"
+# Each CA made here has a subject of its own: Mono finds an issuer by its subject, and an older stand-in CA
+# left in its store must not shadow this one.
 if [ ! -f "$DIR/server.crt" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Local Okta stand-in CA" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Local Okta stand-in CA $(date +%s%N)" \
         -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
         -keyout "$DIR/ca.key" -out "$DIR/ca.crt" 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=127.0.0.1" -keyout "$DIR/server.key" -out "$DIR/server.csr" 2>/dev/null
