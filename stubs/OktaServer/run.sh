@@ -20,11 +20,6 @@ if [ "${1:-}" = stop ]; then
     exit 0
 fi
 
-if running; then
-    echo "Okta stand-in already running (pid $(cat "$PID"))"
-    exit 0
-fi
-
 mkdir -p "$DIR"
 chmod 700 "$DIR"
 # Each CA made here has a subject of its own: Mono finds an issuer by its subject, and an older stand-in CA
@@ -50,6 +45,11 @@ fi
 if command -v cert-sync >/dev/null && ! cmp -s "$DIR/ca.crt" "$DIR/mono-trusted.crt"; then
     cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
     cp "$DIR/ca.crt" "$DIR/mono-trusted.crt"
+fi
+
+if running; then
+    echo "Okta stand-in already running (pid $(cat "$PID"))"
+    exit 0
 fi
 
 if [ ! -f "$BIN/OktaServer.dll" ] || [ -n "$(find "$SRC" -maxdepth 1 -newer "$BIN/OktaServer.dll" \( -name '*.cs' -o -name '*.csproj' \))" ]; then
