@@ -329,7 +329,9 @@ ON CONFLICT DO NOTHING;
 -- usp_GetBaseProfile: profile search (GuestProfileDAL.GetProfile, GetTCProfile).
 -- One row per matching active customer (the LoadProfiles columns), at most "limit" rows when
 -- limit > 0, ordered by name. Criteria that are given must all hold, except that an e-mail or a
--- phone number matches OR the given names match (the "...OrName" searches). profileSource 'PMS'
+-- phone number matches OR the given names match (the "...OrName" searches). A name matches the
+-- names that begin with it, case-insensitively, with LIKE's wildcards: '_' is any one character,
+-- so the names '_' and '_' match every named guest. profileSource 'PMS'
 -- looks the id up as SourceGuestID, otherwise as CustomerID. A reservation id is the PMS
 -- ReservationNumber, or with a referenceType other than 'PMS' also the SourceStayId.
 -- filterType 'Hotel' with a property keeps guests with a stay at that property. The stay columns
@@ -390,8 +392,8 @@ BEGIN
                 OR regexp_replace(c.PhoneNumber, '[^0-9]', '', 'g') = v_phone
                 OR regexp_replace(c.CellPhoneNumber, '[^0-9]', '', 'g') = v_phone
                 OR ((v_first IS NOT NULL OR v_last IS NOT NULL)
-                    AND (v_first IS NULL OR lower(btrim(c.FirstName)) = v_first)
-                    AND (v_last IS NULL OR lower(btrim(c.LastName)) = v_last)))
+                    AND (v_first IS NULL OR lower(btrim(c.FirstName)) LIKE v_first || '%' ESCAPE '')
+                    AND (v_last IS NULL OR lower(btrim(c.LastName)) LIKE v_last || '%' ESCAPE '')))
            AND (NOT v_hotel OR v_prop IS NULL OR EXISTS (
                    SELECT 1 FROM d_customer_stay s
                     WHERE s.CustomerID = c.CustomerID AND s.WellatoPropertyID = v_prop))

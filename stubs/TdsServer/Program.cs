@@ -464,7 +464,7 @@ class Session
                 throw new SqlError(8145, $"{p.Name} is not a parameter for procedure {name}.");
             if (p.IsDefault) continue;
             args.Add(p);
-            parts.Add($"{arg.name} => ${args.Count}::{arg.type}");
+            parts.Add($"\"{arg.name}\" => ${args.Count}::{arg.type}"); // quoted: a name may be reserved ("limit")
         }
         using var tx = pg.BeginTransaction(); // rolled back on dispose unless committed
         var outputs = new Dictionary<string, object>();

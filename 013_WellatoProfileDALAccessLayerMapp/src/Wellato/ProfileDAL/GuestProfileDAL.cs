@@ -411,6 +411,7 @@ namespace Wellato.ProfileDAL
         private static Dictionary<int, List<T>> LoadBulkCollection<T>(SqlDataReader reader)
         {
             var result = new Dictionary<int, List<T>>();
+            if (!Enumerable.Range(0, reader.FieldCount).Any(i => string.Equals(reader.GetName(i), "CustomerId", StringComparison.OrdinalIgnoreCase))) return result;
             while (reader.Read())
             {
                 // Every result set passed here must carry a non-null int CustomerId column, or the
@@ -636,7 +637,7 @@ namespace Wellato.ProfileDAL
             }
             // The full guest summary is loaded only when the search found exactly one profile.
             // Several matches come back with the placeholder summary that LoadProfiles set.
-            if (output.Count == 1)
+            if (output.Count == 1 && engageDal != null)
             {
                 LoadGuestSummary(output[0], engageDal, groupInfo, startDate, timer: verbose ? timer : null, currentTimestamp: currentTimestamp);
             }
@@ -709,7 +710,7 @@ namespace Wellato.ProfileDAL
                         },
 
                         GuestSummary = new GuestSummary(),
-                        RFMScore = rdr["RFMScore"] != DBNull.Value
+                        RFMScore = Enumerable.Range(0, rdr.FieldCount).Any(i => string.Equals(rdr.GetName(i), "RFMScore", StringComparison.OrdinalIgnoreCase)) && rdr["RFMScore"] != DBNull.Value
                                    ? (int)Math.Round((((double)rdr["RFMScore"]) * 100)) + "/100"
                                    : "",
 
@@ -829,7 +830,8 @@ namespace Wellato.ProfileDAL
 
         public void LoadGuestSummary(Profile profile, Wellato.EngageDAL.EngageDAL engageDal, GroupPropertyInfo groupInfo, DateTime? startDate = null, Stopwatch timer = null, long currentTimestamp = 0)
         {
-            var bannerConfigs = engageDal.GetBannerConfigs(groupInfo.CurrentGroupInfo.GroupId);
+            if (timer == null) timer = new Stopwatch();
+            var bannerConfigs = groupInfo?.CurrentGroupInfo == null ? new List<BannerConfiguartion>() : engageDal.GetBannerConfigs(groupInfo.CurrentGroupInfo.GroupId);
             if (timer != null) log.DebugFormat("Got {0} BannerConfigs: {1} ms.", bannerConfigs.Count, timer.ElapsedMilliseconds - currentTimestamp);
             currentTimestamp = timer.ElapsedMilliseconds;
             var tables = engageDal.GetTempTableConfigurations();
