@@ -1015,7 +1015,7 @@ namespace GuestProfileService.ServiceInterface
                     }
 
                     engageDal.UpdateSpecialRequests(
-                        session.UserId,
+                        session?.UserId,
                         request.GroupId,
                         wellatoPropertyId,
                         request.CustomerId, request.UpdatedSpecialRequests.ToList());
@@ -1088,7 +1088,7 @@ namespace GuestProfileService.ServiceInterface
             {
                 if (profileDal != null)
                     throw new HttpError(HttpStatusCode.Forbidden, string.Format("Authentication failed for {0}",
-                            authorization == null ? request.FormKey != null ? "given form key" : "unknown application"
+                            authorization.Sig == null ? request.FormKey != null ? "given form key" : "unknown application"
                             : string.Format("{0} application", authorization.Sig.SigningId)));
                 return null;
             }
@@ -1122,7 +1122,7 @@ namespace GuestProfileService.ServiceInterface
             {
                 if (profileDal != null)
                     throw new HttpError(HttpStatusCode.Forbidden, string.Format("Authentication failed for {0}",
-                            authorization == null ? request.FormKey != null ? "given form key" : "unknown application"
+                            authorization.Sig == null ? request.FormKey != null ? "given form key" : "unknown application"
                             : string.Format("{0} application", authorization.Sig.SigningId)));
                 return null;
             }
@@ -1136,8 +1136,8 @@ namespace GuestProfileService.ServiceInterface
                 try
                 {
                     var history = engageDal.GetSearchHistory(
+                        null,
                         request.UserId,
-                        request.SessionId.ToString(),
                         request.SearchType,
                         null,
                         request.StartDate,
@@ -1156,7 +1156,7 @@ namespace GuestProfileService.ServiceInterface
             {
                 if (engageDal != null)
                     throw new HttpError(HttpStatusCode.Forbidden, string.Format("Authentication failed for {0}",
-							authorization == null ? "unknown application" : string.Format("{0} application",
+							authorization.Sig == null ? "unknown application" : string.Format("{0} application",
 							authorization.Sig.SigningId)));
                 return null;
             }
@@ -1175,7 +1175,7 @@ namespace GuestProfileService.ServiceInterface
             {
                 if (profileDal != null)
                     throw new HttpError(HttpStatusCode.Forbidden, string.Format("Authentication failed for {0}",
-							authorization == null ? "unknown application" : string.Format("{0} application",
+							authorization.Sig == null ? "unknown application" : string.Format("{0} application",
 							authorization.Sig.SigningId)));
                 return null;
             }
@@ -1222,7 +1222,7 @@ namespace GuestProfileService.ServiceInterface
                         search = new SearchCriteria
                         {
                             Type = GuestSearchType.MemberId,
-                            Identifier3 = request.MembershipId,
+                            Identifier1 = request.MembershipId,
                             ResultsLimit = Clamp(request.ResultsLimit, 0, 10000)
                         };
                     else if (!string.IsNullOrEmpty(request.EmailAddress))
