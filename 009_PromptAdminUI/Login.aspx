@@ -59,7 +59,12 @@
   <script>
     function show(name) {
       var forms = document.getElementsByClassName('form');
-      for (var i = 0; i < forms.length; i++) forms[i].style.display = forms[i].id === name ? 'block' : 'none';
+      // Only the shown form's fields are posted: Request.Form is case-insensitive, so "username" (sign in)
+      // and "userName" (reset) would otherwise come back joined ("a,b").
+      for (var i = 0; i < forms.length; i++) {
+        forms[i].style.display = forms[i].id === name ? 'block' : 'none';
+        forms[i].disabled = forms[i].id !== name;
+      }
       document.getElementById('activeForm').value = name;
       return false;
     }

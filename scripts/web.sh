@@ -19,6 +19,8 @@ stop() {
 if [ "$1" = "stop" ]; then stop; exit 0; fi
 stop
 export MONO_IOMAP=all
+# Mono reads "/page.aspx" as a file URI unless told to parse URIs as .NET does (redirect checks rely on it).
+export MONO_URI_DOTNETRELATIVEORABSOLUTE=true
 servers=""
 while read -r name port fport dir; do
   mkdir -p "$ROOT/$dir/logs"

@@ -189,9 +189,10 @@ namespace PromptAdmin.UI
 
     protected void DoUpdatePassword(global::ServiceStack.JsonServiceClient sso)
     {
-      // A temporary password signs in without the cookie; its session waits in the session state.
-      HttpCookie ssoCookie = Request.Cookies["SSOSession"] ?? (Session["session"] is Wellato.SSO.Session pending
-        ? new HttpCookie("SSOSession", pending.SessionId.ToString()) { Domain = domain, Path = "/", Expires = pending.SessionExpiration } : null);
+      // A temporary password signs in without the cookie; its session waits in the session state and comes first,
+      // since a cookie left by an earlier sign-in in this browser may be another user's.
+      HttpCookie ssoCookie = Session["session"] is Wellato.SSO.Session pending
+        ? new HttpCookie("SSOSession", pending.SessionId.ToString()) { Domain = domain, Path = "/", Expires = pending.SessionExpiration } : Request.Cookies["SSOSession"];
 
       if (ssoCookie != null && !string.IsNullOrEmpty(ssoCookie.Value) && ssoCookie.Value != Guid.Empty.ToString())
       {
@@ -224,7 +225,7 @@ namespace PromptAdmin.UI
         }
         catch (Exception ex)
         {
-          Global.Log.Error(String.Format("An error occurred trying to update password for user {0}", Request.Form["username"].Trim()), ex);
+          Global.Log.Error(String.Format("An error occurred trying to update password for user {0}", Request.Form["username"]), ex);
           message.Value = "An error occurred while updating your password";
         }
       }
@@ -343,10 +344,12 @@ namespace PromptAdmin.UI
           };
 
           regResult = sso.Post<RegistrationResponse>(reg);
+          messageUserRegistration.InnerText = regResult.Message;
         }
         catch (Exception ex)
         {
-          Global.Log.Error(String.Format("An error occurred trying to register user {0}", Request.Form["email"].Trim()), ex);
+          Global.Log.Error(String.Format("An error occurred trying to register user {0}", Request.Form["emailUserRegistration"]), ex);
+          messageUserRegistration.InnerText = "An error occurred while registering you. Please contact the site administrator for assistance.";
         }
       }
     }
