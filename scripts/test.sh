@@ -7,5 +7,7 @@ export MONO_IOMAP=all
 "$ROOT/scripts/build.sh"
 "$ROOT/scripts/services.sh" start
 "$ROOT/scripts/sso-apps.sh"
-"$ROOT/scripts/web.sh" start
+# The sites the tests browse; GuestProfileService's address stays free for the PromptService tests, which
+# serve it themselves behind the licence check.
+"$ROOT/scripts/web.sh" start PromptAdminUI Engage
 dotnet test "$ROOT/tests/Tests.csproj" --nologo --no-build

@@ -1,6 +1,6 @@
 #!/bin/bash
 # Serves the web apps with nginx + fastcgi-mono-server4 on 127.0.0.1 (runtime files under .run/web).
-# Usage: web.sh start|stop
+# Usage: web.sh start [app ...] | stop     (start with no names serves all four)
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 RUN="$ROOT/.run/web"
 mkdir -p "$RUN" "$ROOT/.run/logs"
@@ -18,6 +18,8 @@ stop() {
 
 if [ "$1" = "stop" ]; then stop; exit 0; fi
 stop
+shift
+if [ $# -gt 0 ]; then APPS="$(grep -wE "^($(IFS='|'; echo "$*"))" <<<"$APPS")"; fi
 export MONO_IOMAP=all
 # Mono reads "/page.aspx" as a file URI unless told to parse URIs as .NET does (redirect checks rely on it).
 export MONO_URI_DOTNETRELATIVEORABSOLUTE=true

@@ -34,7 +34,7 @@ namespace Tests
             try { b.Get("Login.aspx"); } catch (WebException) { }
             if (b.Status != HttpStatusCode.OK || b.Html.Contains("not correctly configured"))
             {
-                Run("scripts/web.sh", "start");
+                Run("scripts/web.sh", "start PromptAdminUI Engage");
                 for (int i = 0; i < 60 && b.Status != HttpStatusCode.OK; i++)
                 {
                     System.Threading.Thread.Sleep(1000);

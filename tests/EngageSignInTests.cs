@@ -40,7 +40,7 @@ namespace Tests
             try { new EngageBrowser().Go("ErrorPages/401.html"); }
             catch (WebException)
             {
-                var p = Process.Start(new ProcessStartInfo("bash", "'" + Path.Combine(SiteDomain.RepoRoot, "scripts/web.sh") + "' start") { UseShellExecute = false });
+                var p = Process.Start(new ProcessStartInfo("bash", "'" + Path.Combine(SiteDomain.RepoRoot, "scripts/web.sh") + "' start PromptAdminUI Engage") { UseShellExecute = false });
                 p.WaitForExit();
             }
         }

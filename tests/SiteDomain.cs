@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Web.Hosting;
@@ -46,7 +47,16 @@ namespace Tests
             domain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
             var setHosting = typeof(ApplicationHost).GetMethod("SetHostingEnvironment", BindingFlags.NonPublic | BindingFlags.Static);
             domain.DoCallBack((CrossAppDomainDelegate)Delegate.CreateDelegate(typeof(CrossAppDomainDelegate), setHosting));
-            return (T)domain.CreateInstanceFromAndUnwrap(typeof(T).Assembly.Location, typeof(T).FullName);
+            // T's assembly is loaded from a copy in a folder of its own: next to it (or to xunit's shadow copy) lie the
+            // test run's copies of the site's assemblies, which the runtime would take for its references, and a type
+            // would then come in two copies, the driver's and the site's.
+            var own = Path.Combine(RepoRoot, ".run", "site-domain", Process.GetCurrentProcess().Id.ToString(), Path.GetFileName(typeof(T).Assembly.Location));
+            if (!File.Exists(own))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(own));
+                File.Copy(typeof(T).Assembly.Location, own);
+            }
+            return (T)domain.CreateInstanceFromAndUnwrap(own, typeof(T).FullName);
         }
     }
 }

@@ -294,7 +294,7 @@ namespace PromptService.ServiceInterface
                 return null;
             }
 
-            log.DebugFormat("GetPrompts request returning {0} prompts", r.Prompts.Count);
+            log.DebugFormat("GetPrompts request returning {0} prompts", r.Prompts?.Count);
             return r;
         }
         public List<Prompt> Get(GetPrompts request)
