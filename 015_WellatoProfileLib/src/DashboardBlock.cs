@@ -120,7 +120,7 @@ namespace Wellato.ProfileLib
             get { return _hideNumberOfRooms; }
             set { _hideNumberOfRooms = value; }
         }
-    
+
         public string ToolTip { get; set; }
-}
+    }
 }

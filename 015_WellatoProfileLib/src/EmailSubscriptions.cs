@@ -93,7 +93,7 @@ namespace Wellato.ProfileLib
                 _isSubscribed = value;
             }
         }
-    
+
         public string email_address { get; set; }
-}
+    }
 }

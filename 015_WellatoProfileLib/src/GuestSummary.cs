@@ -84,7 +84,7 @@ namespace Wellato.ProfileLib
                 _rfmData = value;
             }
         }
-    
+
         public BannerIcon[] BannerIcons { get; set; }
-}
+    }
 }

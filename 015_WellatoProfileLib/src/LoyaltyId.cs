@@ -139,7 +139,6 @@ namespace Wellato.ProfileLib
         }
 
 
-    
         public System.DateTime StartDate { get; set; }
 
         public System.DateTime ExpirationDate { get; set; }
@@ -149,5 +148,5 @@ namespace Wellato.ProfileLib
         public int NightsToNextLevel { get; set; }
 
         public int LifetimeStays { get; set; }
-}
+    }
 }

@@ -104,7 +104,7 @@ namespace Wellato.ProfileLib
                 _recordStatus = value;
             }
         }
-    
+
         public string PreferenceSource { get; set; }
-}
+    }
 }

@@ -593,12 +593,12 @@ namespace Wellato.ProfileLib
                _profilePolicies = value;
            }
        }
-    
+
        /// <summary>
        /// RFM score as text out of 100, e.g. "87/100"; empty when unknown.
        /// </summary>
        public string RFMScore { get; set; }
 
        public Cluster[] Clusters { get; set; }
-}
+    }
 }
