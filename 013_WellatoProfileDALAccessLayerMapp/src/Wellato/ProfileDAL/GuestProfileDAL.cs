@@ -408,10 +408,15 @@ namespace Wellato.ProfileDAL
         /// <summary>
         /// Load a Dictionary<int, List<T>> where the int key is the ProfileId
         /// </summary>
+        private static bool HasColumn(SqlDataReader reader, string name)
+        {
+            return Enumerable.Range(0, reader.FieldCount).Any(i => string.Equals(reader.GetName(i), name, StringComparison.OrdinalIgnoreCase));
+        }
+
         private static Dictionary<int, List<T>> LoadBulkCollection<T>(SqlDataReader reader)
         {
             var result = new Dictionary<int, List<T>>();
-            if (!Enumerable.Range(0, reader.FieldCount).Any(i => string.Equals(reader.GetName(i), "CustomerId", StringComparison.OrdinalIgnoreCase))) return result;
+            if (!HasColumn(reader, "CustomerId")) return result;
             while (reader.Read())
             {
                 // Every result set passed here must carry a non-null int CustomerId column, or the
@@ -659,6 +664,8 @@ namespace Wellato.ProfileDAL
             int count = 0;
             DateTime bday;
             List<int> capturedProfiles = new List<int>();
+            // The bulk query has no RFMScore column.
+            bool hasRfmScore = HasColumn(rdr, "RFMScore");
             while (rdr.Read() && (resultsLimit < 1 || count <= resultsLimit))
             {
               
@@ -710,7 +717,7 @@ namespace Wellato.ProfileDAL
                         },
 
                         GuestSummary = new GuestSummary(),
-                        RFMScore = Enumerable.Range(0, rdr.FieldCount).Any(i => string.Equals(rdr.GetName(i), "RFMScore", StringComparison.OrdinalIgnoreCase)) && rdr["RFMScore"] != DBNull.Value
+                        RFMScore = hasRfmScore && rdr["RFMScore"] != DBNull.Value
                                    ? (int)Math.Round((((double)rdr["RFMScore"]) * 100)) + "/100"
                                    : "",
 
