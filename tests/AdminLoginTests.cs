@@ -99,20 +99,14 @@ namespace Tests
         /// <summary>Clicks a server button (its id) with the given fields filled in.</summary>
         public string Click(string button, string activeForm, string authorization = null, params string[] fields)
         {
-            var form = Regex.Matches(Html, "<input[^>]*type=\"hidden\"[^>]*>").Cast<Match>()
-                .ToDictionary(m => Attr(m.Value, "name"), m => Attr(m.Value, "value") ?? "");
-            form["__EVENTTARGET"] = button;
-            form["activeForm"] = activeForm;
-            for (int i = 0; i < fields.Length; i += 2)
-                form[fields[i]] = fields[i + 1];
-            var body = string.Join("&", form.Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value)));
-            return Send(Attr(Regex.Match(Html, "<form[^>]*>").Value, "action"), body, authorization);
+            var body = TestHttp.FormBody(Html, new[] { "__EVENTTARGET", button, "activeForm", activeForm }.Concat(fields).ToArray());
+            return Send(TestHttp.FormAction(Html), body, authorization);
         }
 
         public string Field(string id)
         {
             var m = Regex.Match(Html, "<input[^>]*id=\"" + id + "\"[^>]*>");
-            return m.Success ? Attr(m.Value, "value") ?? "" : null;
+            return m.Success ? TestHttp.Attr(m.Value, "value") ?? "" : null;
         }
 
         public string Text(string id)
@@ -126,40 +120,12 @@ namespace Tests
             return Cookies.GetCookies(new Uri(url))[name];
         }
 
-        static string Attr(string tag, string name)
-        {
-            var m = Regex.Match(tag, name + "=\"([^\"]*)\"");
-            return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
-        }
-
         string Send(string path, string body, string authorization)
         {
-            var request = (HttpWebRequest)WebRequest.Create(AdminSite.Base + path);
-            request.Proxy = new WebProxy("http://127.0.0.1:8083");
-            request.CookieContainer = Cookies;
-            request.AllowAutoRedirect = false;
-            request.Timeout = 120000;
-            if (authorization != null)
-                request.Headers[HttpRequestHeader.Authorization] = authorization;
-            if (body != null)
-            {
-                request.Method = "POST";
-                request.ContentType = "application/x-www-form-urlencoded";
-                var bytes = Encoding.UTF8.GetBytes(body);
-                using (var s = request.GetRequestStream())
-                    s.Write(bytes, 0, bytes.Length);
-            }
-            HttpWebResponse response;
-            try { response = (HttpWebResponse)request.GetResponse(); }
-            catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
-            using (response)
-            using (var reader = new StreamReader(response.GetResponseStream()))
-            {
-                Status = response.StatusCode;
-                Location = response.Headers["Location"];
-                Html = reader.ReadToEnd();
-            }
-            return Html;
+            var reply = TestHttp.Send(new Uri(AdminSite.Base + path), Cookies, body, authorization, "http://127.0.0.1:8083");
+            Status = reply.Status;
+            Location = reply.Location;
+            return Html = reply.Html;
         }
     }
 

@@ -78,33 +78,14 @@ namespace Tests
             Url = new Uri(new Uri(EngageSite.Base), url);
             for (int hop = 0; hop < 10; hop++)
             {
-                var request = (HttpWebRequest)WebRequest.Create(Url);
-                request.CookieContainer = Cookies;
-                request.AllowAutoRedirect = false;
-                request.Timeout = 120000;
-                if (body != null)
-                {
-                    request.Method = "POST";
-                    request.ContentType = "application/x-www-form-urlencoded";
-                    var bytes = Encoding.UTF8.GetBytes(body);
-                    using (var s = request.GetRequestStream())
-                        s.Write(bytes, 0, bytes.Length);
-                }
-                HttpWebResponse response;
-                try { response = (HttpWebResponse)request.GetResponse(); }
-                catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
-                using (response)
-                using (var reader = new StreamReader(response.GetResponseStream()))
-                {
-                    Status = response.StatusCode;
-                    SetCookies = string.Join("\n", response.Headers.GetValues("Set-Cookie") ?? new string[0]);
-                    Html = reader.ReadToEnd();
-                    var location = response.Headers["Location"];
-                    if ((int)Status / 100 != 3 || location == null)
-                        return Html;
-                    Url = new Uri(Url, location);
-                    body = null;
-                }
+                var reply = TestHttp.Send(Url, Cookies, body);
+                Status = reply.Status;
+                SetCookies = reply.SetCookies;
+                Html = reply.Html;
+                if ((int)Status / 100 != 3 || reply.Location == null)
+                    return Html;
+                Url = new Uri(Url, reply.Location);
+                body = null;
             }
             throw new InvalidOperationException("Too many redirects");
         }
@@ -112,13 +93,7 @@ namespace Tests
         /// <summary>Posts the shown form back (to its action, or the given address) with its hidden fields and these.</summary>
         public string Post(string action = null, params string[] fields)
         {
-            var form = Regex.Matches(Html, "<input[^>]*type=\"hidden\"[^>]*>").Cast<Match>()
-                .Where(m => Attr(m.Value, "name") != null)
-                .ToDictionary(m => Attr(m.Value, "name"), m => Attr(m.Value, "value") ?? "");
-            for (int i = 0; i < fields.Length; i += 2)
-                form[fields[i]] = fields[i + 1];
-            var body = string.Join("&", form.Select(f => f.Key + "=" + Uri.EscapeDataString(f.Value)));
-            return Go(new Uri(Url, action ?? Attr(Regex.Match(Html, "<form[^>]*>").Value, "action")).ToString(), body);
+            return Go(new Uri(Url, action ?? TestHttp.FormAction(Html)).ToString(), TestHttp.FormBody(Html, fields));
         }
 
         public string SignIn(string user, string password)
@@ -126,12 +101,6 @@ namespace Tests
             Go("Default.aspx");
             Assert.Contains("<h1>Sign in</h1>", Html);
             return Post(null, "username", user, "password", password);
-        }
-
-        static string Attr(string tag, string name)
-        {
-            var m = Regex.Match(tag, name + "=\"([^\"]*)\"");
-            return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
         }
     }
 
