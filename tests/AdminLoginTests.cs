@@ -309,6 +309,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AuthenticationHelperAcceptsASignedInSessionWithItsRoleAndPermissions()
+        {
+            var sessionId = Guid.Parse(SignIn("admin@example.com", "Admin2024").Cookie(AdminSite.Base, "SSOSession").Value);
+            var app = (Wellato.SSO.BaseApp)Activator.CreateInstance(typeof(PromptAdmin.UI.Global).Assembly.GetType("PromptAdmin.UI.EngageAdminUIApp"), "EngageAdminUI");
+            var sso = new Wellato.SSO.AuthenticationHelper(app, AdminSite.Sso);
+            var session = sso.Authenticate(Wellato.SSO.CSSOAuth.CreateAuthHeader(app), sessionId, out var message);
+            Assert.Equal(("Authentication succeeded", sessionId), (message, session.SessionId));
+            Assert.Equal("Administrator", sso.GetRole(session.UserId));
+            Assert.True(sso.VerifyPermission(session.UserId, "Rules", "write"));
+            Assert.False(sso.VerifyPermission(session.UserId, "Rules", "delete"));
+
+            Assert.Equal(Guid.Empty, sso.Authenticate(Wellato.SSO.CSSOAuth.CreateAuthHeader(app), Guid.NewGuid(), out message).SessionId);
+        }
+
+        [Fact]
         public void RulesAdminAndIdentityRender()
         {
             var b = new AdminBrowser();

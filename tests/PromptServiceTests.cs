@@ -293,12 +293,11 @@ namespace Tests
             Func<Group, string> rules = g => string.Join(" ", g.RuleSets.Single(s => s.Id == set.Id).Rules.Select(r => r.Name + ":" + r.Priority + ":" + r.Prompt.Text));
             Assert.Equal("one:1:One two:2:Two three:3:Three", rules(site.Call<Group>(new GetGroup { WellatoProfileId = group.Id.ToString() })));
 
-            // UpdateRule writes the new priority of this rule only. (RuleParser chains a rule set's rules with "else" from
-            // priority 2 on, so a rule set whose priority 1 is gone does not compile, nor does one with a priority twice.)
+            // UpdateRule moves the rule; the ones it passes move up by one. DeleteRule leaves the others' priorities.
             two.Prompt.Text = "Two moved";
-            Assert.Equal("one:1:One three:3:Three two:4:Two moved", rules(site.Call<Group>(new UpdateRule { Rule = two, NewPriority = 4, GroupId = group.Id })));
+            Assert.Equal("one:1:One three:2:Three two:4:Two moved", rules(site.Call<Group>(new UpdateRule { Rule = two, NewPriority = 4, GroupId = group.Id })));
 
-            Assert.Equal("one:1:One three:3:Three", rules(site.Call<Group>(new DeleteRule { Rule = two, GroupId = group.Id })));
+            Assert.Equal("one:1:One three:2:Three", rules(site.Call<Group>(new DeleteRule { Rule = two, GroupId = group.Id })));
         }
 
         [Fact]
@@ -481,6 +480,57 @@ namespace Tests
             {
                 site.Call<Group>(new DeleteRuleset { RuleSet = set });
             }
+        }
+    }
+
+    /// <summary>
+    /// Rule changes that once failed every later build, in a class of its own for the same reason: a group whose rule
+    /// set holds vip (priority 1, GOLD guests) and all (2) is changed, and a service started then builds and gives the
+    /// prompts for the GOLD guest.
+    /// </summary>
+    public class PromptServiceRuleOrderTests : IDisposable
+    {
+        readonly PromptSite site = new PromptSite();
+        public void Dispose() => site.Dispose();
+
+        string[] PromptsAfter(Action<Group, Rule, Rule> change)
+        {
+            var group = site.AddGroup("PS9 Order " + site.Run, 0, hotel: "Order");
+            var set = site.AddRuleSet(group.Id, "PS9 Order", "", 1);
+            var vip = site.AddRule(group.Id, set, "vip", "profile.VIPCode == \"GOLD\"", "Vip");
+            var all = site.AddRule(group.Id, set, "all", "true", "All");
+            try
+            {
+                change(group, vip, all);
+                site.StartGuests();
+                var service = site.StartService();
+                Assert.Equal("Build Succeeded!", site.LastBuild);
+                return site.Call<PromptResponse>(service, new GetPrompts2 { GroupId = group.Id, Search = "profile", SearchId = PromptSite.Guest }, site.Bearer)
+                    .Prompts.Select(p => p.Text).ToArray();
+            }
+            finally
+            {
+                site.Call<Group>(new DeleteRuleset { RuleSet = set });
+            }
+        }
+
+        [Fact]
+        public void AnInactiveFirstRuleLeavesTheNextOneFirst()
+        {
+            Assert.Equal(new[] { "All" }, PromptsAfter((group, vip, all) =>
+            {
+                vip.Active = false;
+                site.Call<Group>(new UpdateRule { Rule = vip, GroupId = group.Id });
+            }));
+        }
+
+        [Fact]
+        public void ARuleMovedToTheFrontShiftsTheOthersBack()
+        {
+            string order = null;
+            Assert.Equal(new[] { "All" }, PromptsAfter((group, vip, all) => order = string.Join(" ",
+                site.Call<Group>(new UpdateRule { Rule = all, NewPriority = 1, GroupId = group.Id }).RuleSets.Single().Rules.Select(r => r.Name + ":" + r.Priority))));
+            Assert.Equal("all:1 vip:2", order);
         }
     }
 }

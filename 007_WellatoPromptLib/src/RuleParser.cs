@@ -130,7 +130,7 @@ namespace Wellato.Prompts
       {
         var rule = rules[priority];
         if (rule.Active)
-          body += (priority > 1 ? "      else " : "      ") + ParseRule(rule);
+          body += (body != "" ? "      else " : "      ") + ParseRule(rule);
       }
       source = string.Format(@"  public class RuleSet_{0}
   {{

@@ -967,6 +967,12 @@ WHERE r.Active=1 and o.Active=1";
         {
             var result = false;
             log.Debug("Updating rule");
+
+            // As in UpdateRuleSet, the shift takes rule.Priority as the old priority.
+            if (priority.HasValue && !UpdateRulePriority(rule, priority.Value))
+            {
+                return false;
+            }
             log.Debug("Connecting");
             
             if (Connect())
@@ -986,8 +992,7 @@ WHERE r.Active=1 and o.Active=1";
                             cmdUpdate.Parameters.Add(new SqlParameter("@FKRuleSet ", rule.RuleSetId));
                             cmdUpdate.Parameters.Add(new SqlParameter("@Name", rule.Name));
                             cmdUpdate.Parameters.Add(new SqlParameter("@ParseTree", rule.ParseTree));
-                            // priority changes only the value written for this rule. No other
-                            // rule's priority is shifted here.
+                            // The rules in between were shifted by UpdateRulePriority above.
                             cmdUpdate.Parameters.Add(new SqlParameter("@Priority", (priority.HasValue ? priority.Value : rule.Priority)));
                             cmdUpdate.Parameters.Add(new SqlParameter("@Active", rule.Active));
                             cmdUpdate.Parameters.Add(new SqlParameter("@PromptText", rule.Prompt.Text));
