@@ -198,7 +198,7 @@ namespace Tests
         readonly PromptFixture site;
         public PromptServiceTests(PromptFixture site) { this.site = site; }
 
-        static string[] Texts(IEnumerable<Prompt> prompts) => prompts.Select(p => p.Text).ToArray();
+        internal static string[] Texts(IEnumerable<Prompt> prompts) => prompts.Select(p => p.Text).ToArray();
 
         [Fact]
         public void StatusReportsTheDatabase()
@@ -505,8 +505,7 @@ namespace Tests
                 site.StartGuests();
                 var service = site.StartService();
                 Assert.Equal("Build Succeeded!", site.LastBuild);
-                return site.Call<PromptResponse>(service, new GetPrompts2 { GroupId = group.Id, Search = "profile", SearchId = PromptSite.Guest }, site.Bearer)
-                    .Prompts.Select(p => p.Text).ToArray();
+                return PromptServiceTests.Texts(site.Call<PromptResponse>(service, new GetPrompts2 { GroupId = group.Id, Search = "profile", SearchId = PromptSite.Guest }, site.Bearer).Prompts);
             }
             finally
             {
