@@ -84,6 +84,9 @@ namespace Tests
             var read = dal.GetGroup(child.Id, addRuleSets: true);
             Assert.Equal((false, 0, top.Id), (read.Active, read.ReactionResults.Results.Count, read.ParentId.Value));
             Assert.Equal(new[] { on.Id }, read.RuleSets.Select(s => s.Id));
+            // Each rule set comes with its own group's name, also among all rule sets.
+            Assert.All(dal.GetRuleSetsForGroup(child.Id), s => Assert.Equal(child.Name, s.GroupName));
+            Assert.Equal(child.Name, dal.GetAllRuleSets(false).Single(s => s.Id == off.Id).GroupName);
         }
 
         [Fact]
@@ -134,6 +137,14 @@ namespace Tests
             Assert.Equal(("ask", "", ""), (prompt.Text, prompt.ResponseTitle, prompt.Collects));
             Assert.Equal(new[] { "Yes", "No" }, prompt.Options);
             Assert.True(prompt.Validator.IsMatch("42") && !prompt.Validator.IsMatch("x"));
+            // An update gives the prompt's id, also while another thread reads on the shared connection.
+            prompt.Text = "ask again";
+            var reader = new Thread(() => { for (int i = 0; i < 100; i++) dal.GetPrompt(id); });
+            reader.Start();
+            for (int i = 0; i < 100; i++)
+                Assert.Equal(id, dal.UpdatePrompt(prompt));
+            reader.Join();
+            Assert.Equal("ask again", dal.GetPrompt(id).Text);
 
             // One row per prompt, guest and group: a second answer updates it. No reaction is stored as Skipped.
             var response = new Response { PromptId = id, WellatoProfileId = "DAL9" + f.Run, GroupId = f.Own, UserReaction = Reaction.Favorable };
@@ -220,6 +231,39 @@ namespace Tests
             Assert.Equal("FOAM TOWELS", Selected());
             Assert.True(dal.UpdateSpecialRequests("dal9", f.Own, "9901", f.Guest.ToString(), new List<SpecialRequest> { Pick("Pillow", "FEATHER"), Pick("Amenities", "CRIB") }));
             Assert.Equal("CRIB FEATHER TOWELS", Selected());
+            // A guest id the log cannot hold fails the write, and says so.
+            Assert.False(dal.UpdateSpecialRequests("dal9", f.Own, "9901", "PMS" + f.Guest, new List<SpecialRequest> { Pick("Pillow", "FOAM") }));
+        }
+
+        [Fact]
+        public void CacheComparisonIsInserted()
+        {
+            var profile = "DAL9" + f.Run;
+            Assert.True(dal.InsertCacheComparison(new CacheComparison { Passed = true, ComparisonDate = DateTime.Now, ProfileId = profile,
+                CacheData = "{}", GuestRequestData = "{}", CacheDate = DateTime.Now, CacheTime = 3, GuestRequestTime = 40 }));
+            Assert.Equal(40, PromptSite.Sql("engage", "SELECT GuestRequestTime FROM CacheComparison WHERE ProfileId = @p AND Passed = 1", "@p", profile));
+        }
+
+        [Fact]
+        public void AFailedConnectionIsLoggedWithoutTheConnectionString()
+        {
+            var repository = log4net.LogManager.CreateRepository("dal9-" + f.Run);
+            var events = new log4net.Appender.MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(repository, events);
+            var logger = log4net.LogManager.GetLogger(repository.Name, "dal9");
+            const string closed = "Data Source=127.0.0.1,9;User ID=sa;Password=Dal9-secret;Connect Timeout=2;Encrypt=False;Initial Catalog=";
+            try
+            {
+                Assert.Throws<ArgumentException>(() => new EngageDAL(closed + "engage", logger));
+                Assert.Throws<ArgumentException>(() => new EngageDAL(EngageDalFixture.Db + "engage", logger, closed + "template"));
+            }
+            finally
+            {
+                // The logger is static: the fixture's DAL logs as before.
+                new EngageDAL(EngageDalFixture.Db + "engage").Dispose();
+            }
+            Assert.Equal(2, events.GetEvents().Length);
+            Assert.All(events.GetEvents(), e => Assert.DoesNotContain("Dal9-secret", e.RenderedMessage));
         }
 
         [Fact]

@@ -80,7 +80,7 @@ namespace Tests
         /// <summary>Where the service asks GuestProfileService for guests (web.config).</summary>
         public string GuestEndpoint => ConfigurationManager.AppSettings["GuestEndpoint"];
 
-        /// <summary>Global.Application_Disposed.</summary>
+        /// <summary>Global.Application_End.</summary>
         public void Stop()
         {
             Ps.Builder?.Dispose();
@@ -107,6 +107,39 @@ namespace Tests
                 Thread.Sleep(200);
             }
             return "no build";
+        }
+
+        /// <summary>Waits until the builder's next build has read the groups and hands their code to the compiler.</summary>
+        public bool WaitForCompile(int seconds)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < until)
+            {
+                if (events.GetEvents().Any(e => e.LoggerName == typeof(Wellato.PromptLib.RuleParser).FullName && e.RenderedMessage.Contains("*** Begin code block")))
+                    return true;
+                Thread.Sleep(5);
+            }
+            return false;
+        }
+
+        /// <summary>Wakes the builder thread for its next pass now, as Dispose does, instead of at the end of its minute.</summary>
+        public void Wake() => ((SemaphoreSlim)typeof(AssemblyBuilder).GetField("buildSem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Ps.Builder)).Release();
+
+        /// <summary>Whether the builder waits to take its lock for a build.</summary>
+        public bool BuildWaiting => Ps.Builder.BuildLock.WaitingWriteCount > 0;
+
+        /// <summary>Holds the builder's lock for reading, as a GetPrompts in progress does, for the given time, on a thread of its own.</summary>
+        public void HoldBuildLock(int milliseconds)
+        {
+            var held = new ManualResetEventSlim();
+            new Thread(() =>
+            {
+                Ps.Builder.BuildLock.EnterReadLock();
+                held.Set();
+                Thread.Sleep(milliseconds);
+                Ps.Builder.BuildLock.ExitReadLock();
+            }) { IsBackground = true }.Start();
+            held.Wait();
         }
 
         static bool IsBuildEnd(log4net.Core.LoggingEvent e) =>

@@ -24,7 +24,7 @@ namespace Tests
     public class PromptSite : IDisposable
     {
         public const string Guest = "3901", ContactGuest = "3902", Property = "3901";
-        // Rule set names become class names in the rules assembly, which every build compiles, so each run has its own.
+        // Names carry the run, so that each run finds its own groups and rule sets.
         public readonly string Run = Guid.NewGuid().ToString("N").Substring(0, 8);
         public readonly string Bearer = OktaToken.Bearer();
         public readonly PromptServiceDriver Admin;
@@ -74,14 +74,15 @@ namespace Tests
                 "@arrive", DateTime.Today.AddDays(daysAgo), "@depart", DateTime.Today.AddDays(daysAgo + 2));
         }
 
-        /// <summary>A new domain for 014_PromptService with Application_Start's statics set, after the builder's first build.</summary>
-        public PromptServiceDriver StartService()
+        /// <summary>A new domain for 014_PromptService with Application_Start's statics set, after the builder's first build unless told not to wait.</summary>
+        public PromptServiceDriver StartService(bool waitForBuild = true)
         {
             var driver = SiteDomain.Create<PromptServiceDriver>("014_PromptService");
             domains.Add(driver.Domain);
             services.Add(driver);
             driver.Start();
-            LastBuild = driver.WaitForBuild(120);
+            if (waitForBuild)
+                LastBuild = driver.WaitForBuild(120);
             return driver;
         }
 
@@ -376,7 +377,11 @@ namespace Tests
             Assert.True(site.Call<bool>(site.Admin, new UpdateClientTimings { ClientTimings = new ClientTimings { Status = "OK", URL = url,
                 UserId = OktaToken.Agent, TimeSpent = 1.5, Browser = "Firefox", HistoryId = 7, ScreenWidth = 1280 } }, site.Bearer, "10.9.8.7"));
             Assert.Equal("10.9.8.7", PromptSite.Sql("engage", "SELECT IPAddress FROM ClientTimings WHERE URL = @url", "@url", url));
-            Assert.Contains("X-CLIENT-IP=10.9.8.7", (string)PromptSite.Sql("engage", "SELECT Header FROM ClientTimings WHERE URL = @url", "@url", url));
+            var header = (string)PromptSite.Sql("engage", "SELECT Header FROM ClientTimings WHERE URL = @url", "@url", url);
+            Assert.Contains("X-CLIENT-IP=10.9.8.7", header);
+            // The caller's token is not kept.
+            Assert.Contains("Authorization=[redacted]", header);
+            Assert.DoesNotContain(site.Bearer.Substring("Bearer ".Length, 20), header);
         }
 
         [Fact]
@@ -530,6 +535,57 @@ namespace Tests
             Assert.Equal(new[] { "All" }, PromptsAfter((group, vip, all) => order = string.Join(" ",
                 site.Call<Group>(new UpdateRule { Rule = all, NewPriority = 1, GroupId = group.Id }).RuleSets.Single().Rules.Select(r => r.Name + ":" + r.Priority))));
             Assert.Equal("all:1 vip:2", order);
+        }
+    }
+
+    /// <summary>
+    /// The builder thread's passes, in a class of its own: each test starts a service of its own and wakes or
+    /// stops its builder.
+    /// </summary>
+    public class PromptServiceBuilderTests : IDisposable
+    {
+        readonly PromptSite site = new PromptSite();
+        public void Dispose() => site.Dispose();
+
+        [Fact]
+        public void AChangeSavedWhileTheRulesCompileIsBuiltOnTheNextPass()
+        {
+            var group = site.AddGroup("PS9 During " + site.Run, 0, hotel: "During");
+            var set = site.AddRuleSet(group.Id, "PS9 During", "", 1);
+            var rule = site.AddRule(group.Id, set, "all", "true", "Before");
+            try
+            {
+                site.StartGuests();
+                var service = site.StartService(waitForBuild: false);
+                Assert.True(service.WaitForCompile(120));
+                PromptSite.Sql("engage", "UPDATE Prompts SET Text = 'After' WHERE PK_Prompt = @p", "@p", rule.Prompt.Id);
+                Assert.Equal("Build Succeeded!", service.WaitForBuild(120));
+
+                service.Wake();
+                Assert.Equal("Build Succeeded!", service.WaitForBuild(20));
+                Assert.Equal(new[] { "After" }, PromptServiceTests.Texts(site.Call<PromptResponse>(service,
+                    new GetPrompts2 { GroupId = group.Id, Search = "profile", SearchId = PromptSite.Guest }, site.Bearer).Prompts));
+            }
+            finally
+            {
+                site.Call<Group>(new DeleteRuleset { RuleSet = set });
+            }
+        }
+
+        [Fact]
+        public void StoppingWhileABuildWaitsForItsLockLetsTheBuildEndFirst()
+        {
+            var service = site.StartService();
+            // A GetPrompts in progress holds the lock the next build waits for.
+            service.HoldBuildLock(1500);
+            PromptSite.Sql("engage", "UPDATE Groups SET Description = Description WHERE PK_Group = 0");
+            service.Wake();
+            for (int i = 0; i < 100 && !service.BuildWaiting; i++)
+                System.Threading.Thread.Sleep(10);
+            Assert.True(service.BuildWaiting);
+
+            service.Stop();
+            Assert.Equal("Build Succeeded!", service.WaitForBuild(1));
         }
     }
 }

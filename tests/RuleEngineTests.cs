@@ -94,6 +94,21 @@ namespace Tests
         }
 
         [Fact]
+        public void RuleSetNamesNeedNotBeIdentifiersNorUniqueAndNameTagsResolve()
+        {
+            var names = new Prompt { Id = 4, Text = "Hi %Nickname% %LastName% %Suffix%" };
+            var groups = new List<Group> { MakeGroup(1, null, Set(10, "9-Email's rules", 1, null, CodeRule(100, 1, "true", names))),
+                MakeGroup(2, null, Set(20, "9-Email's rules", 1, null, CodeRule(200, 1, "false", names))) };
+            RuleParser.BuildStatus status;
+            var assembly = Build(groups, out status);
+            Assert.True(status.Success, string.Join("\n", status.Messages));
+            var guest = Guest("Ann");
+            guest.Nickname = "Annie";
+            guest.Suffix = "Jr.";
+            Assert.Equal("Hi Annie Guest Jr.", new RuleEvaluator(groups, assembly).Evaluate(1, guest, 5).Single().Text);
+        }
+
+        [Fact]
         public void RuleThatDoesNotCompileFailsTheBuild()
         {
             var groups = new List<Group> { MakeGroup(1, null, Set(10, "Broken", 1, null, CodeRule(100, 1, "noSuchVariable > 1", welcome))) };

@@ -271,10 +271,10 @@ namespace Wellato.PromptLib
                         message = message.Replace(m.Value, profile.Title);
                         break;
                     case "%Nickname%":
-                        message = message.Replace(m.Value, profile.ProfileInternalId + "");
+                        message = message.Replace(m.Value, profile.Nickname);
                         break;
                     case "%Suffix%":
-                        message = message.Replace(m.Value, profile.Nickname);
+                        message = message.Replace(m.Value, profile.Suffix);
                         break;
                     case "%CompanyName%":
                         message = message.Replace(m.Value, profile.CompanyName);

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using log4net;
 using Microsoft.CSharp;
 
@@ -159,7 +160,7 @@ throw new Exception(""Error parsing rule {0} "", ex);
     }}
   }}
 
-", ruleSet.Name.Replace(" ", "_"), ruleSet.Id, ruleSet.Rules.Length, ruleSet.Priority, body);
+", Regex.Replace(ruleSet.Name, @"\W", "_") + "_" + ruleSet.Id, ruleSet.Id, ruleSet.Rules.Length, ruleSet.Priority, body);
 
       return source;
     }

@@ -168,7 +168,7 @@ namespace Wellato.EngageDAL
                 }
                 catch (Exception ex)
                 {
-                    log.Error(String.Format("Error initializing template DB connection, '{0}'", tConnectionString), ex);
+                    log.Error("Error initializing template DB connection", ex);
                     throw new ArgumentException("The database connection failed", "connectionString", ex);
                 }
             }
@@ -182,8 +182,9 @@ namespace Wellato.EngageDAL
             }
             catch (Exception ex)
             {
-                connectionError = String.Format("Error initializing DB connection, '{0}': {1}", connectionString, ex.Message);
+                connectionError = String.Format("Error initializing DB connection: {0}", ex.Message);
                 log.Error(connectionError);
+                templateConnection?.Dispose();
                 // Construction fails outright on a bad main connection. Later calls recover
                 // through Connect instead.
                 throw new ArgumentException("The database connection failed", "connectionString", ex);
@@ -200,7 +201,7 @@ namespace Wellato.EngageDAL
             int result;
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     using (SqlCommand cmdUpdate = new SqlCommand(@"Update Prompts set Text=@text,LastUpdated =GetDate()" +
                     ",DisplayType =@displayType,ResponseType =@responseType" +
@@ -213,8 +214,8 @@ namespace Wellato.EngageDAL
                         cmdUpdate.Parameters.Add(new SqlParameter("@responseType", p.ResponseType.ToString()));
                         cmdUpdate.Parameters.Add(new SqlParameter("@responseTitle", p.ResponseTitle));
                         cmdUpdate.Parameters.Add(new SqlParameter("@id", p.Id));
-                        // Convert.ToInt32 turns a null scalar into 0.
-                        result = Convert.ToInt32(cmdUpdate.ExecuteScalar());
+                        // An UPDATE returns no scalar: the id is returned when the row was updated, 0 otherwise.
+                        result = cmdUpdate.ExecuteNonQuery() > 0 ? p.Id : 0;
                     }
                 }
 
@@ -447,7 +448,7 @@ namespace Wellato.EngageDAL
                 }
                 catch (Exception ex)
                 {
-                    log.ErrorFormat("Error initializing DB connection, '{0}': {1}", connectionString, ex.Message);
+                    log.ErrorFormat("Error initializing DB connection: {0}", ex.Message);
                 }
             }
             return result;
@@ -481,7 +482,7 @@ namespace Wellato.EngageDAL
                 }
                 catch (Exception ex)
                 {
-                    log.ErrorFormat("Error initializing DB connection, '{0}': {1}", templateConnectionString, ex.Message);
+                    log.ErrorFormat("Error initializing template DB connection: {0}", ex.Message);
                 }
             }
             return result;
@@ -643,11 +644,12 @@ WHERE r.Active=1 and o.Active=1";
         /// <returns> whether the update succeeded </returns>
         public bool UpdateSpecialRequests(string UserId, int groupId, string wellatoPropertyId, string customerId, List<SpecialRequest> updatedSpecialRequests)
         {
-            bool isSuccessful = true;
+            bool isSuccessful = false;
             try
             {
                 if (Connect())
                 {
+                    isSuccessful = true;
                     // There is one procedure call per option, and each commits on its own. A later
                     // failure leaves the earlier entries written. A call that affects anything
                     // other than exactly one row sets the result to false, but the loop goes on.
@@ -691,6 +693,7 @@ WHERE r.Active=1 and o.Active=1";
             catch (Exception ex)
             {
                 log.Error("Could not log special request", ex);
+                isSuccessful = false;
             }
 
             return isSuccessful;
@@ -818,9 +821,10 @@ WHERE r.Active=1 and o.Active=1";
             var rules = new List<Rule>();
             // The T-SQL IF picks the filtered or the unfiltered select on the server. The bool
             // travels as a bit.
-            const string linqRules = @"if @active = 1 Select * from Rules r WITH(NOLOCK) inner Join Prompts p WITH(NOLOCK) " + 
+            // Both tables have DateCreated and LastUpdated; the prompt's come under names of their own.
+            const string linqRules = @"if @active = 1 Select *, p.DateCreated as PromptDateCreated, p.LastUpdated as PromptLastUpdated from Rules r WITH(NOLOCK) inner Join Prompts p WITH(NOLOCK) " + 
                 @"on p.PK_Prompt = r.FK_Prompt where r.FK_RuleSet = @rsId and r.Active = 1 " +
-                @"else Select * from Rules r WITH(NOLOCK) inner Join Prompts p WITH(NOLOCK) on p.PK_Prompt = r.FK_Prompt where r.FK_RuleSet = @rsId";
+                @"else Select *, p.DateCreated as PromptDateCreated, p.LastUpdated as PromptLastUpdated from Rules r WITH(NOLOCK) inner Join Prompts p WITH(NOLOCK) on p.PK_Prompt = r.FK_Prompt where r.FK_RuleSet = @rsId";
             
             if (Connect())
             {
@@ -853,7 +857,7 @@ WHERE r.Active=1 and o.Active=1";
             var result = false;
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -892,7 +896,7 @@ WHERE r.Active=1 and o.Active=1";
             var result = false;
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -923,7 +927,7 @@ WHERE r.Active=1 and o.Active=1";
             bool result = false;
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -978,7 +982,7 @@ WHERE r.Active=1 and o.Active=1";
             if (Connect())
             {
                 log.Debug("Connected!");
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -1021,7 +1025,7 @@ WHERE r.Active=1 and o.Active=1";
             bool result = false;
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -1085,8 +1089,8 @@ WHERE r.Active=1 and o.Active=1";
                                 ValidatorPattern = (rdr["Validator"] is DBNull) ? null : (string) rdr["Validator"],
                                 Basis = new Reason {Items = new Dictionary<string, string>()},
                                 Author = (rdr["Author"] is DBNull) ? null : (string) rdr["Author"],
-                                DateCreated = (DateTime) rdr["DateCreated"],
-                                LastUpdated = (DateTime) rdr["LastUpdated"],
+                                DateCreated = (DateTime) rdr["PromptDateCreated"],
+                                LastUpdated = (DateTime) rdr["PromptLastUpdated"],
                                 Metadata = (rdr["Metadata"] is DBNull) ? null : (string) rdr["Metadata"],
                             },
                             Priority = (int) rdr["Priority"],
@@ -1108,7 +1112,7 @@ WHERE r.Active=1 and o.Active=1";
             var rulesets = new List<RuleSet>();
             // @active is an exact match, so false returns only inactive rule sets, not all of
             // them. Each set's rules are then loaded without the active filter.
-            using (SqlCommand cmdSelect = new SqlCommand("Select * from RuleSets WITH(NOLOCK) where Active = @active", connection))
+            using (SqlCommand cmdSelect = new SqlCommand("Select *, (select top 1 Name from Groups WITH(NOLOCK) where PK_Group=FK_Group) as GroupName from RuleSets WITH(NOLOCK) where Active = @active", connection))
             {
                 try
                 {
@@ -1144,8 +1148,8 @@ WHERE r.Active=1 and o.Active=1";
         public List<RuleSet> GetRuleSetsForGroup(int groupId, bool onlyShowActive = false)
         {
             // GroupName comes from the subquery, because GetRuleSets requires it.
-            const string fetchRuleSets = @"if @active = 1 Select *, (select top 1 Name from Groups WITH(NOLOCK) where FK_Group=@groupId) as GroupName from RuleSets WITH(NOLOCK) where Active = 1  and FK_Group = @groupId " + 
-                                         @"else Select *, (select top 1 Name from Groups WITH(NOLOCK) where FK_Group=@groupId) as GroupName from RuleSets WITH(NOLOCK) where FK_Group = @groupId";
+            const string fetchRuleSets = @"if @active = 1 Select *, (select top 1 Name from Groups WITH(NOLOCK) where PK_Group=@groupId) as GroupName from RuleSets WITH(NOLOCK) where Active = 1  and FK_Group = @groupId " + 
+                                         @"else Select *, (select top 1 Name from Groups WITH(NOLOCK) where PK_Group=@groupId) as GroupName from RuleSets WITH(NOLOCK) where FK_Group = @groupId";
             var rulesets = new List<RuleSet>();
             
             using (SqlCommand cmdSelect = new SqlCommand(fetchRuleSets, connection))
@@ -1204,7 +1208,7 @@ WHERE r.Active=1 and o.Active=1";
             bool result = false;
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -1250,7 +1254,7 @@ WHERE r.Active=1 and o.Active=1";
             var result = false;
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -1289,7 +1293,7 @@ WHERE r.Active=1 and o.Active=1";
             var result = false;
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -1334,7 +1338,7 @@ WHERE r.Active=1 and o.Active=1";
             }
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -1382,7 +1386,7 @@ WHERE r.Active=1 and o.Active=1";
 
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -1531,7 +1535,7 @@ WHERE r.Active=1 and o.Active=1";
             // as a failed query.
             if (TemplateConnect())
             {
-                lock (this)
+                lock (templateConnection)
                 {
                     try
                     {
@@ -1582,21 +1586,21 @@ WHERE r.Active=1 and o.Active=1";
             bool result = false;
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
                         using (var cmdInsert = new SqlCommand("usp_InsertCacheComparison", connection))
                         {
                             cmdInsert.CommandType = CommandType.StoredProcedure;
-                            cmdInsert.Parameters.Add(new SqlParameter("@a", cacheComparison.Passed));
-                            cmdInsert.Parameters.Add(new SqlParameter("@a", cacheComparison.ComparisonDate));
-                            cmdInsert.Parameters.Add(new SqlParameter("@a", cacheComparison.ProfileId));
-                            cmdInsert.Parameters.Add(new SqlParameter("@a", cacheComparison.CacheData));
-                            cmdInsert.Parameters.Add(new SqlParameter("@a", cacheComparison.GuestRequestData));
-                            cmdInsert.Parameters.Add(new SqlParameter("@a", cacheComparison.CacheDate));
-                            cmdInsert.Parameters.Add(new SqlParameter("@a", cacheComparison.CacheTime));
-                            cmdInsert.Parameters.Add(new SqlParameter("@a", cacheComparison.GuestRequestTime));
+                            cmdInsert.Parameters.Add(new SqlParameter("@Passed", cacheComparison.Passed));
+                            cmdInsert.Parameters.Add(new SqlParameter("@ComparisonDate", cacheComparison.ComparisonDate));
+                            cmdInsert.Parameters.Add(new SqlParameter("@ProfileId", cacheComparison.ProfileId));
+                            cmdInsert.Parameters.Add(new SqlParameter("@CacheData", cacheComparison.CacheData));
+                            cmdInsert.Parameters.Add(new SqlParameter("@GuestRequestData", cacheComparison.GuestRequestData));
+                            cmdInsert.Parameters.Add(new SqlParameter("@CacheDate", cacheComparison.CacheDate));
+                            cmdInsert.Parameters.Add(new SqlParameter("@CacheTime", cacheComparison.CacheTime));
+                            cmdInsert.Parameters.Add(new SqlParameter("@GuestRequestTime", cacheComparison.GuestRequestTime));
 
                             if (cmdInsert.ExecuteNonQuery() > 0)
                             {
@@ -1618,7 +1622,7 @@ WHERE r.Active=1 and o.Active=1";
             bool result = false;
             if (Connect())
             {
-                lock (this)
+                lock (connection)
                 {
                     try
                     {
@@ -1966,6 +1970,7 @@ WHERE r.Active=1 and o.Active=1";
                     // Only the group row is deleted. Rule sets and subgroups that point to it are
                     // left as they are.
                     using (var cmdDelete = new SqlCommand("DELETE Groups WHERE PK_Group = " + groupId, connection))
+                    lock (connection)
                     {
                         if (cmdDelete.ExecuteNonQuery() > 0)
                         {

@@ -13,10 +13,10 @@ namespace PromptService
     {
         public ILog Log { get; protected set; }
 
-        private Wellato.EngageDAL.EngageDAL dal;
+        private static Wellato.EngageDAL.EngageDAL dal;
         private Wellato.DalveFenDAL.DalveFenDAL dalvefenDal;
         private Wellato.ProfileDAL.GuestProfileDAL profileDal;
-        private AssemblyBuilder builder;
+        private static AssemblyBuilder builder;
 
         protected void Application_Start(object sender, EventArgs e)
         {
@@ -38,7 +38,7 @@ namespace PromptService
                     string engageConnString = System.Configuration.ConfigurationManager.ConnectionStrings["norreRio"].ConnectionString;
                     string templateConnString = System.Configuration.ConfigurationManager.ConnectionStrings["TemplateDB"].ConnectionString;
 
-                    this.dal = new Wellato.EngageDAL.EngageDAL(connString, this.Log, templateConnString);
+                    dal = new Wellato.EngageDAL.EngageDAL(connString, this.Log, templateConnString);
                     this.dalvefenDal = new Wellato.DalveFenDAL.DalveFenDAL(dalvefenConnString, this.Log, null);
                     this.profileDal = new Wellato.ProfileDAL.GuestProfileDAL(engageConnString, this.Log);
                     builder = new AssemblyBuilder(dal);
@@ -72,7 +72,9 @@ namespace PromptService
             }
         }
 
-        protected void Application_Disposed(object sender, EventArgs e)
+        // At the application's end, not at the disposal of one of its HttpApplication instances: the
+        // data access object and the builder are shared by the whole application.
+        protected void Application_End(object sender, EventArgs e)
         {
             // The builder is disposed before dal because it was constructed on dal.
             if (builder != null)

@@ -76,8 +76,9 @@ namespace PromptService.ServiceInterface
             {
                 running = false;
                 buildSem.Release();
-                // Gives the builder loop time to leave Wait before the semaphore is disposed.
-                Thread.Sleep(500);
+                // Waits for the builder loop to finish its pass and leave, so that it never waits on a
+                // disposed semaphore.
+                builderThread.Join();
                 buildSem.Dispose();
             }
         }
@@ -107,6 +108,7 @@ namespace PromptService.ServiceInterface
                                 BuildLock.EnterWriteLock();
                                 List<Group> groups;
                                 BuildResults results;
+                                DateTime buildStart = DateTime.Now;
 
                                 try
                                 {
@@ -116,9 +118,10 @@ namespace PromptService.ServiceInterface
 
                                     if (results.Success)
                                     {
-                                        // The local clock is recorded, not promptDal.LatestUpdate,
-                                        // so the next check compares against the build time.
-                                        lastBuild = DateTime.Now;
+                                        // The local clock before the groups were read is recorded, not
+                                        // promptDal.LatestUpdate, so a change saved during the build is
+                                        // built on the next pass.
+                                        lastBuild = buildStart;
                                         Evaluator = new RuleEvaluator(groups, assembly, log);
                                     }
                                     else

@@ -224,7 +224,9 @@ namespace PromptService.ServiceInterface
                         builder.BuildLock.EnterReadLock();
                         try
                         {
-                            guestClient.RequestFilter = httpReq =>
+                            // A client of this request's own, so that its filter sends this caller's token.
+                            var client = new JsonServiceClient(guestEndpoint);
+                            client.RequestFilter = httpReq =>
                             {
                                 httpReq.Headers.Add("AUTHORIZATION", Request.Headers["Authorization"]);
                             };
@@ -246,7 +248,7 @@ namespace PromptService.ServiceInterface
                                 request1.SearchFilter = sfilter;
                             }
 
-                            GuestRequestResults response = guestClient.Get(request1);
+                            GuestRequestResults response = client.Get(request1);
 
                             int promptCount = ConfigurationManager.AppSettings["promptCount"] == null ? 3 : Int32.Parse(ConfigurationManager.AppSettings["promptCount"]);
 
@@ -312,7 +314,9 @@ namespace PromptService.ServiceInterface
                         builder.BuildLock.EnterReadLock();
                         try
                         {
-                            guestClient.RequestFilter = httpReq =>
+                            // A client of this request's own, so that its filter sends this caller's token.
+                            var client = new JsonServiceClient(guestEndpoint);
+                            client.RequestFilter = httpReq =>
                             {
                                 httpReq.Headers.Add("AUTHORIZATION", Request.Headers["Authorization"]);
                             };
@@ -332,7 +336,7 @@ namespace PromptService.ServiceInterface
                                 request1.SearchFilter = sfilter;
                             }
 
-                            List<Profile> response = guestClient.Get(request1);
+                            List<Profile> response = client.Get(request1);
                             
                             int promptCount = ConfigurationManager.AppSettings["promptCount"] == null ? 3 : Int32.Parse(ConfigurationManager.AppSettings["promptCount"]);
 
@@ -585,7 +589,7 @@ namespace PromptService.ServiceInterface
                 String requestIp = rgx.Match(str).ToString();
                 Regex rgx1 = new Regex("(\\b(?:\\d{1,3}\\.){3}\\d{1,3}\\b)");
                 request.ClientTimings.IPAddress = rgx1.Match(requestIp).ToString();
-                request.ClientTimings.Header = Request.Headers.Original.ToString();
+                request.ClientTimings.Header = Regex.Replace(str, "Authorization=[^&]*", "Authorization=[redacted]", RegexOptions.IgnoreCase);
                 success = promptDal.UpdateClientTiming(request.ClientTimings);
                 log.Debug("promptDAL success " + success.ToString());
             }
