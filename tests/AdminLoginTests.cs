@@ -71,6 +71,14 @@ namespace Tests
             return Regex.Matches(text, "reset code for " + Regex.Escape(userId) + " is (\\w+)").Cast<Match>().Last().Groups[1].Value;
         }
 
+        /// <summary>The application a session was opened for, from the SSO replacement's data file.</summary>
+        public string SessionApplication(string sessionId)
+        {
+            var text = File.ReadAllText(Path.Combine(Root, ".run/sso/sso.json"));
+            var m = Regex.Match(text, "\"SessionId\": \"" + Regex.Escape(sessionId) + "\"[^}]*?\"ApplicationId\": \"(\\w+)\"");
+            return m.Success ? m.Groups[1].Value : null;
+        }
+
         /// <summary>The application that registered a user, from the SSO replacement's data file.</summary>
         public string RegisteredBy(string userId)
         {
@@ -178,7 +186,24 @@ namespace Tests
             Assert.NotNull(cookie);
             Assert.Equal(".engage.localhost", cookie.Domain);
             Assert.NotEqual(Guid.Empty, Guid.Parse(cookie.Value));
+            // Not for scripts; over plain HTTP it cannot be Secure.
+            Assert.True(cookie.HttpOnly);
+            Assert.False(cookie.Secure);
+            Assert.Equal("EngageAdminUI", site.SessionApplication(cookie.Value));
             Assert.Null(b.Cookie("http://example.com/", "SSOSession"));
+        }
+
+        [Fact]
+        public void SignInWithTheCallersSignatureOpensTheSessionForTheCallersApplication()
+        {
+            string header;
+            using (var subscriber = new GuestProfileService.ServiceInterface.SubscriptionApp("SubscriberService"))
+                header = Wellato.SSO.CSSOAuth.CreateAuthHeader(subscriber);
+            var b = new AdminBrowser();
+            b.Get("Login.aspx", header);
+            b.Click("loginSubmit", "Login", header, "username", "admin@example.com", "password", "Admin2024");
+            Assert.Equal("Success", b.Field("message"));
+            Assert.Equal("SubscriberService", site.SessionApplication(b.Cookie(AdminSite.Base, "SSOSession").Value));
         }
 
         [Fact]
@@ -319,8 +344,52 @@ namespace Tests
             Assert.Equal("Administrator", sso.GetRole(session.UserId));
             Assert.True(sso.VerifyPermission(session.UserId, "Rules", "write"));
             Assert.False(sso.VerifyPermission(session.UserId, "Rules", "delete"));
+            // Without a value the permission's name alone is matched.
+            Assert.True(sso.VerifyPermission(session.UserId, "Rules", null));
+            Assert.False(sso.VerifyPermission(session.UserId, "Templates", null));
 
             Assert.Equal(Guid.Empty, sso.Authenticate(Wellato.SSO.CSSOAuth.CreateAuthHeader(app), Guid.NewGuid(), out message).SessionId);
+        }
+
+        [Fact]
+        public void AClientBoundOnceSignsEachRequestAnew()
+        {
+            var listener = new HttpListener();
+            var prefix = "http://127.0.0.1:" + new Random().Next(20000, 30000) + "/";
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            var headers = new List<string>();
+            var serve = new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    var context = listener.GetContext();
+                    headers.Add(context.Request.Headers["Authorization"]);
+                    var bytes = Encoding.UTF8.GetBytes("\"ok\"");
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+            serve.Start();
+            try
+            {
+                var client = new ServiceStack.JsonServiceClient(prefix);
+                using (var subscriber = new GuestProfileService.ServiceInterface.SubscriptionApp("SubscriberService"))
+                {
+                    Wellato.SSO.RequestHelper.BindCSSOHeader(ref client, subscriber);
+                    client.Get<string>("/one");
+                    client.Get<string>("/two");
+                }
+                serve.Join();
+            }
+            finally
+            {
+                listener.Close();
+            }
+            Assert.Equal(2, headers.Count);
+            Assert.All(headers, h => Assert.StartsWith("CSSO id=SubscriberService", h));
+            Assert.NotEqual(headers[0], headers[1]);
         }
 
         [Fact]

@@ -124,6 +124,12 @@ namespace Tests
             Assert.Equal(3, okta["accessToken"].Split('.').Length);
             Assert.True(DateTime.Parse(okta["exp"], CultureInfo.InvariantCulture) > DateTime.UtcNow);
             Assert.Equal(before + 1, EngageSite.Attempts("agent1@wellato.example", "SUCCESS"));
+
+            // A reload sends the filled cookie back: its values are replaced, not added to.
+            b.Go("Default.aspx");
+            Assert.Contains("signed in as Avery Agent", b.Html);
+            var reloaded = Regex.Match(b.SetCookies, "^OktaCookie=([^;]*)", RegexOptions.Multiline).Groups[1].Value;
+            Assert.Equal(new[] { "userId", "accessToken", "userName", "exp" }, reloaded.Split('&').Select(kv => kv.Split('=')[0]));
         }
 
         [Fact]
@@ -136,6 +142,14 @@ namespace Tests
             Assert.Equal(EngageSite.Base + "ErrorPages/401.html", b.Url.ToString());
             Assert.Contains("Not authorized", b.Html);
             Assert.Equal(before + 1, EngageSite.Attempts("agent2@wellato.example", "DEACTIVATE"));
+
+            // Signed in, in a browser that has lost the OktaCookie: still denied.
+            var again = new EngageBrowser();
+            foreach (Cookie cookie in b.Cookies.GetCookies(new Uri(EngageSite.Base)))
+                if (cookie.Name != "OktaCookie") again.Cookies.Add(cookie);
+            again.Go("Default.aspx");
+            Assert.Equal(EngageSite.Base + "ErrorPages/401.html", again.Url.ToString());
+            Assert.Equal(before + 2, EngageSite.Attempts("agent2@wellato.example", "DEACTIVATE"));
         }
 
         [Fact]

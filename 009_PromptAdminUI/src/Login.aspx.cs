@@ -50,11 +50,11 @@ namespace PromptAdmin.UI
       forgotSubmit.ServerClick += new EventHandler(OnSubmit);
       resetSubmit.ServerClick += new EventHandler(OnSubmit);
       registerSubmit.ServerClick += new EventHandler(OnSubmit);
+      // Read on every request: each form submission is a postback handled by a new page instance.
+      sig = CSSOAuth.GetSignatureFromAuthHeader(Request.Headers["Authorization"]);
 
       if (!IsPostBack)
       {
-        sig = CSSOAuth.GetSignatureFromAuthHeader(Request.Headers["Authorization"]);
-
         redirectUrl.Value = Request["redirectUrl"];
 
         if (Global.SSOApp == null)
@@ -165,8 +165,8 @@ namespace PromptAdmin.UI
           var newCookie = new HttpCookie("SSOSession")
           {
             Value = sess.SessionId.ToString(),
-            HttpOnly = false,
-            Secure = false,
+            HttpOnly = true,
+            Secure = Request.IsSecureConnection,
             Domain = domain,
             Path = "/",
             Expires = sess.SessionExpiration
@@ -216,7 +216,7 @@ namespace PromptAdmin.UI
             Response.Cookies.Add(ssoCookie);
 
             if (!string.IsNullOrEmpty(redirectUrl.Value) && IsRedirectAllowed(redirectUrl.Value))
-              Response.Redirect(redirectUrl.Value, true);
+              Response.Redirect(redirectUrl.Value, false);
           }
           else
           {
@@ -268,6 +268,7 @@ namespace PromptAdmin.UI
       catch (Exception ex)
       {
         Global.Log.Error("An error occurred trying to get user's passowrd reset info", ex);
+        message.Value = "An error occurred trying to retrieve your password recovery options. Please contact the site administrator for assistance.";
       }
     }
 
@@ -311,9 +312,18 @@ namespace PromptAdmin.UI
             httpReq.Headers.Add(HttpRequestHeader.Authorization, CSSOAuth.CreateAuthHeader(Global.SSOApp));
           };
 
-          string[] trustList = sso.Get<string[]>(new GetTrusts { ApplicationId = Global.SSOApp.Id });
+          string[] trustList = null;
+          try
+          {
+            trustList = sso.Get<string[]>(new GetTrusts { ApplicationId = Global.SSOApp.Id });
+          }
+          catch (Exception ex)
+          {
+            Global.Log.Error("An error occurred trying to get the trusted applications", ex);
+          }
 
-          if (!trustList.Contains(supersig.SigningId))
+          // Without the list no application is trusted, and the site signs itself.
+          if (trustList == null || !trustList.Contains(supersig.SigningId))
             supersig = null;
         }
 

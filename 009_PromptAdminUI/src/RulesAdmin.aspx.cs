@@ -22,7 +22,7 @@ namespace PromptAdmin.UI
     {
       ClientScript.GetPostBackEventReference(this, String.Empty);
 
-      domain = "." + String.Join(".", Request.Url.Segments.Reverse().Take(2).Reverse());
+      domain = "." + String.Join(".", Request.Url.Host.Split('.').Reverse().Take(2).Reverse());
       sso = new JsonServiceClient(Global.SSOEndpoint);
       sso.RequestFilter = delegate(HttpWebRequest httpReq)
       {

@@ -200,10 +200,9 @@ namespace Engage
 
                         try
                         {
-                            // OktaCookie is added by OktaLogin just before the challenge. If the
-                            // request lacks it, the Values call below throws and the inner catch
-                            // logs it, so no login attempt is saved.
-                            var cookie = Request.Cookies["OktaCookie"];
+                            // OktaCookie is added by OktaLogin just before the challenge. A request
+                            // without it (a browser that dropped it) gets a new one.
+                            var cookie = Request.Cookies["OktaCookie"] ?? new HttpCookie("OktaCookie");
 
                             var claimsIdentity = HttpContext.Current.GetOwinContext().Authentication.User.Identity as ClaimsIdentity;
                             string userAccessToken = claimsIdentity?.FindFirst("access_token")?.Value;
@@ -213,13 +212,13 @@ namespace Engage
                             // long.Parse throw, which the inner catch handles.
                             DateTimeOffset expiryDateTime = DateTimeOffset.FromUnixTimeSeconds(long.Parse(claimsIdentity?.FindFirst("exp")?.Value));
 
-                            // Values.Add appends. If the incoming cookie already holds a key, it
-                            // ends up holding both values joined by a comma.
-                            cookie.Values.Add("userId", userOktaId);
-                            cookie.Values.Add("accessToken", userAccessToken);
-                            cookie.Values.Add("userName", userEmail);
+                            // Values.Set replaces the values that the incoming cookie holds from an
+                            // earlier load of the page.
+                            cookie.Values.Set("userId", userOktaId);
+                            cookie.Values.Set("accessToken", userAccessToken);
+                            cookie.Values.Set("userName", userEmail);
                             // Written with the server's culture format, in UTC.
-                            cookie.Values.Add("exp", expiryDateTime.UtcDateTime.ToString());
+                            cookie.Values.Set("exp", expiryDateTime.UtcDateTime.ToString());
                             if (Request.IsSecureConnection)
                             {
                                 cookie.Secure = true;
@@ -262,9 +261,11 @@ namespace Engage
                         }
                         catch (Exception ex)
                         {
-                            // Any failure above (missing cookie or claim, bad CompanyID, database
-                            // error) ends up here. The page still renders.
+                            // Any failure above (missing claim, bad CompanyID, database error) ends
+                            // up here. Access was not shown, so it is denied.
                             Global.Log.Error(string.Format("Could not register form key with {0}", profileEndpoint), ex);
+                            Response.Redirect("~/ErrorPages/401.html", false);
+                            HttpContext.Current.ApplicationInstance.CompleteRequest();
                         }
                     } else {
                         // Not signed in: start the external sign-in, which returns to this same

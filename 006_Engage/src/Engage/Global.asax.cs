@@ -31,6 +31,7 @@ namespace Engage
         {
             log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
             log4net.Config.XmlConfigurator.Configure(new FileInfo(Path.Combine(HostingEnvironment.ApplicationPhysicalPath, "web.config")));
+            ssoEndpoint = System.Configuration.ConfigurationManager.AppSettings["SSOEndpoint"];
         }
     }
 }

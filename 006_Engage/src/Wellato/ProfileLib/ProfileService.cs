@@ -10,17 +10,25 @@ namespace Wellato.ProfileLib
     [DataContract]
     public enum GuestSearchType
     {
+        [EnumMember]
         Profile,
+        [EnumMember]
         Email,
+        [EnumMember]
         Phone,
+        [EnumMember]
         Reservation,
+        [EnumMember]
         Membership,
+        [EnumMember]
         Name
     }
     [DataContract]
     public enum ProfileStatus
     {
+        [EnumMember]
         Active,
+        [EnumMember]
         Inactive
     }
 }

@@ -91,7 +91,7 @@ namespace Wellato.SSO
         private static bool Authenticate(Signature sig, out string message)
         {
             bool auth = false;
-            string authUrl = string.Format("{0}/application/verify", ssoUrl);
+            string authUrl = string.Format("{0}/application/verify", ssoUrl.TrimEnd('/'));
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(authUrl);

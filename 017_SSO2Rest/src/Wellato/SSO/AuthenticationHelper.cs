@@ -127,7 +127,7 @@ namespace Wellato.SSO
             // SingleOrDefault throws if more than one permission matches. Permissions is split on
             // ',' without trimming. For example, "read,write" matches "write", but "read, write"
             // does not.
-            return list.SingleOrDefault(x => (x.Name == permission) && (x.Permissions == value || new List<string>(x.Permissions.Split(',')).Contains(value))) != null;
+            return list.SingleOrDefault(x => (x.Name == permission) && (value == null || x.Permissions == value || new List<string>(x.Permissions.Split(',')).Contains(value))) != null;
         }
 
 

@@ -89,6 +89,7 @@ namespace Wellato.SSO
             // and GenerateSignature returns null.
             if (!string.IsNullOrEmpty(keyContainerName))
             {
+                rsa.Dispose();
                 rsa = InitializeProvider(keyContainerName);
             }
             else
@@ -159,7 +160,10 @@ namespace Wellato.SSO
                 Array.Copy(rnd, combinedData, rnd.Length);
                 Array.Copy(idBytes, 0, combinedData, rnd.Length, idBytes.Length);
 
-                byte[] hash = sha256.ComputeHash(combinedData);
+                // The hasher keeps state while it hashes, so callers sharing this instance take turns.
+                byte[] hash;
+                lock (sha256)
+                    hash = sha256.ComputeHash(combinedData);
                 // RSACryptoServiceProvider.SignHash uses PKCS#1 v1.5 padding. The OID tells it the
                 // hash is SHA-256.
                 byte[] signature = rsa.SignHash(hash, CryptoConfig.MapNameToOID("SHA256"));

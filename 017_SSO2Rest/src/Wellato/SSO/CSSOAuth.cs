@@ -70,7 +70,7 @@ namespace Wellato.SSO
         {
             bool ret = false;
             // The URL is read from the static field at call time.
-            string requestUrl = string.Format("{0}/application/verify", ssoUrl);
+            string requestUrl = string.Format("{0}/application/verify", ssoUrl.TrimEnd('/'));
 
             try
             {

@@ -9,10 +9,8 @@ namespace Wellato.SSO
     {
         public static void BindCSSOHeader(ref JsonServiceClient client, BaseApp app)
         {
-            // The header is built once, so every request on this client repeats the same nonce and
-            // signature.
-            string authHeader = CSSOAuth.CreateAuthHeader(app);
-            client.RequestFilter = httpReq => httpReq.Headers.Add("AUTHORIZATION", authHeader);
+            // The header is built for each request, so every request has a nonce and signature of its own.
+            client.RequestFilter = httpReq => httpReq.Headers.Add("AUTHORIZATION", CSSOAuth.CreateAuthHeader(app));
         }
     }
 }
