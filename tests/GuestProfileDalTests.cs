@@ -217,6 +217,12 @@ namespace Tests
             // Only the digits of a phone number count, on the main and the mobile number.
             Assert.Equal(1101, Assert.Single(Search(GuestSearchType.PhoneOrName, null, null, "555-010-1101")).ProfileInternalId);
             Assert.Equal(1102, Assert.Single(Search(GuestSearchType.PhoneOrName, null, null, "(555) 0101102")).ProfileInternalId);
+            // The same searches as the factories make them.
+            var byPhone = SearchCriteria.SearchByPhone("555 010 1103", null, null);
+            var byReservation = SearchCriteria.SearchByReservation("R-1506");
+            byPhone.ResultsLimit = byReservation.ResultsLimit = 20;
+            Assert.Equal(1103, Assert.Single(dal.GetProfile(byPhone, true, false)).ProfileInternalId);
+            Assert.Equal(1103, Assert.Single(dal.GetProfile(byReservation, true, false)).ProfileInternalId);
         }
 
         [Fact]
@@ -299,6 +305,7 @@ namespace Tests
             Assert.Equal(2, ingrid.EmailAddresses[0].Subscriptions.Count);
             Assert.Equal(1000m, ingrid.GuestSummary.RFMData.RFMData["EUR"].TotalSpend);
             Assert.Equal("M-1101", ingrid.LoyaltyIds.Single().Id);
+            Assert.Equal("Sauna", Assert.Single(ingrid.GuestSummary.ActivityHistory).ActivityName);
             Assert.Equal("R-1505", profiles[1102].GuestSummary.StayHistory.Single().ReservationId);
         }
 
@@ -362,6 +369,8 @@ namespace Tests
             Assert.Equal("11011", tc.profile.customer.address.Single().postalCode);
             Assert.Equal("Lindqvist", Assert.Single(dal.GetTCProfile(null, null, "PX-1102", null)).profile.customer.surName);
             Assert.Equal("Ingrid", Assert.Single(dal.GetTCProfile(null, null, null, "R-1503")).profile.customer.givenName);
+            // A guest without an e-mail address has none in the profile.
+            Assert.Null(Assert.Single(dal.GetTCProfile("1103", null, null, null)).profile.customer.email);
         }
 
         // ---- Contact updates (norreRio, then DalveFen) ----

@@ -123,6 +123,7 @@ namespace Tests
         {
             Assert.Equal("Arrivals=1/1 InHouse=1/1 Departures=0/0 dd/MM/yyyy", Call("GetPropertyDaily", Group, "StartDate=" + Today));
             Assert.Equal("Arrivals=0/0 InHouse=1/0 Departures=1/1 ", Call("GetPropertyDaily", "WellatoPropertyId=2100", "StartDate=" + DateTime.Today.AddDays(-8).ToString("s")));
+            Assert.Equal("null", Gps.Call(null, "GetPropertyDaily", Group, "StartDate=" + Today));
         }
 
         [Fact]
@@ -168,8 +169,9 @@ namespace Tests
         [Fact]
         public void SearchTypeSelection()
         {
-            // An e-mail search without an address is let through as a name search; an id search needs its id.
+            // An e-mail search without an address is let through as a name search (and recorded as one); an id search needs its id.
             Assert.Equal("[2001 Ann Zephyrine; 2002>2001 Anna Zephyrine]", Call("GuestRequest", "SearchType=Email", "Identifier1=An_", "Identifier2=Zephyrine", "ResultsLimit=10", Group));
+            Assert.Equal("Name", Gps.Sql("engage", "SELECT SearchType FROM SearchHistory WHERE PK_SearchHistory = (SELECT max(PK_SearchHistory) FROM SearchHistory WHERE SearchGroupId = @p0)", GroupId));
             Assert.Equal("null", Call("GuestRequest", "SearchType=Id", "Identifier2=Internal", "ResultsLimit=10", Group));
             // GuestRequest2 takes the first criterion given, in the order GuestId, CRMId, ... LastName.
             Assert.Equal("[2002>2001 Anna Zephyrine stays=R2001,R2002]", Call("GuestRequest2", "GuestId=G2002", "CRMId=2001", "LastName=Nobody", "ResultsLimit=10"));
@@ -232,6 +234,7 @@ namespace Tests
             Call("GuestRequest3", "SearchType=Reservation", "Identifier1=R2001", "ResultsLimit=12", Group);
             var history = Call("HistoryRequest", Group, "IncludeSummary=true", "StartDate=" + Today, "EndDate=" + DateTime.Today.AddDays(1).ToString("s"));
             Assert.Matches(@"^([1-9]\d*) records, \d+% matched, \1 in timeline$", history);
+            Assert.Equal(" records, % matched,  in timeline", Gps.Call(null, "HistoryRequest", Group, "IncludeSummary=true", "StartDate=" + Today));
         }
 
         [Fact]
@@ -240,6 +243,12 @@ namespace Tests
             var since = DateTime.Now.AddSeconds(-1).ToString("s");
             Call("GuestRequest3", "SearchType=Reservation", "Identifier1=R2002", "ResultsLimit=13", Group);
             Assert.Contains("Search Reservation R2002// 1 2002 Manual", Call("SearchHistoryRequest", "UserId=engage", "StartDate=" + since));
+            // The routes' variables are the request's properties.
+            var types = new[] { typeof(GuestProfileService.ServiceModel.SearchHistoryRequest) };
+            var byUser = (GuestProfileService.ServiceModel.SearchHistoryRequest)GuestProfileHost.Bind(types, "GET", "/v1/searchhistory/id/engage", new System.Collections.Specialized.NameValueCollection());
+            Assert.Equal("engage", byUser.UserId);
+            var session = Guid.NewGuid();
+            Assert.Equal(session, ((GuestProfileService.ServiceModel.SearchHistoryRequest)GuestProfileHost.Bind(types, "GET", "/v1/searchhistory/session/" + session, new System.Collections.Specialized.NameValueCollection())).SessionId);
         }
 
         [Fact]
@@ -375,11 +384,14 @@ namespace Tests
             var gps = site.Gps;
             Guid late = Guid.NewGuid(), live = Guid.NewGuid();
             gps.AddSubscriber(late, "ext6", "ext2006", site.GroupId, DateTime.Now.AddMinutes(-31), 30);
-            Assert.Equal("Failure The client has timed out", gps.Call(null, "TriggerProfile", "SubscriberId1=ext6", "SubscriberId2=ext2006", "Phone=555-201-0001"));
+            // Without a token nothing is done.
+            Assert.Equal("Forbidden Not Authorized", gps.Call(null, "TriggerProfile", "SubscriberId1=ext6", "SubscriberId2=ext2006", "Phone=555-201-0001"));
+            Assert.Equal(1, gps.Count("Subscribers", "{SubscriptionID: UUID('" + late + "')}"));
+            Assert.Equal("Failure The client has timed out", gps.Call(site.Bearer, "TriggerProfile", "SubscriberId1=ext6", "SubscriberId2=ext2006", "Phone=555-201-0001"));
             Assert.Equal(0, gps.Count("Subscribers", "{SubscriptionID: UUID('" + late + "')}"));
 
             gps.AddSubscriber(live, "ext7", "ext2007", site.GroupId, DateTime.Now, 30);
-            Assert.Equal("Success Success", gps.Call(null, "TriggerProfile", "SubscriberId1=ext7", "SubscriberId2=ext2007", "Phone=555-201-0001"));
+            Assert.Equal("Success Success", gps.Call(site.Bearer, "TriggerProfile", "SubscriberId1=ext7", "SubscriberId2=ext2007", "Phone=555-201-0001"));
             Assert.Equal("Success [2001 Ann Zephyrine stays=R2001]", gps.Call(site.Bearer, "WaitOnProfile", "SubscriptionId=" + live));
         }
     }

@@ -198,31 +198,38 @@ namespace Tests
 
         public void Stop() => listener?.Close();
 
+        /// <summary>
+        /// The request DTO that a request to one of the routes of the given types gives: ServiceStack's route match,
+        /// then the path's variables and the query string put in by its StringMapTypeDeserializer (RestPath.CreateRequest's
+        /// binding, short of its last step, which asks the AppHost's config).
+        /// </summary>
+        public static object Bind(Type[] types, string verb, string pathInfo, NameValueCollection query)
+        {
+            var parts = RestPath.GetPathPartsForMatching(pathInfo);
+            var route = types
+                .SelectMany(t => t.AllAttributes<RouteAttribute>().Select(r => new RestPath(t, r.Path, r.Verbs, null, null)))
+                .Where(r => r.IsMatch(verb, parts))
+                .OrderByDescending(r => r.MatchScore(verb, parts)).FirstOrDefault();
+            if (route == null) throw new HttpError(HttpStatusCode.NotFound, "NotFound", pathInfo);
+            var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var names = route.Path.Split('/');
+            var values = pathInfo.Split('/');
+            for (int i = 0; i < names.Length; i++)
+                if (names[i].StartsWith("{")) map[names[i].Trim('{', '}')] = Uri.UnescapeDataString(values[i]);
+            foreach (var key in query.AllKeys) map[key] = query[key];
+            return new ServiceStack.Serialization.StringMapTypeDeserializer(route.RequestType).PopulateFromMap(Activator.CreateInstance(route.RequestType), map, new List<string>());
+        }
+
         static void Handle(HttpListenerContext context)
         {
-            var pathInfo = context.Request.Url.AbsolutePath;
-            var parts = RestPath.GetPathPartsForMatching(pathInfo);
-            var route = new[] { typeof(GuestRequest), typeof(GuestRequest3) }
-                .SelectMany(t => t.AllAttributes<RouteAttribute>().Select(r => new RestPath(t, r.Path, r.Verbs, null, null)))
-                .Where(r => r.IsMatch(context.Request.HttpMethod, parts))
-                .OrderByDescending(r => r.MatchScore(context.Request.HttpMethod, parts)).FirstOrDefault();
             int status = 200;
             string body;
             try
             {
-                if (route == null) throw new HttpError(HttpStatusCode.NotFound, "NotFound", pathInfo);
-                // RestPath.CreateRequest's binding, whose last step asks the AppHost's config: the path's variables,
-                // then the query string.
-                var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                var names = route.Path.Split('/');
-                var values = pathInfo.Split('/');
-                for (int i = 0; i < names.Length; i++)
-                    if (names[i].StartsWith("{")) map[names[i].Trim('{', '}')] = Uri.UnescapeDataString(values[i]);
-                foreach (var key in context.Request.QueryString.AllKeys) map[key] = context.Request.QueryString[key];
-                var request = new ServiceStack.Serialization.StringMapTypeDeserializer(route.RequestType).PopulateFromMap(Activator.CreateInstance(route.RequestType), map, new List<string>());
+                var request = Bind(new[] { typeof(GuestRequest), typeof(GuestRequest3) }, context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Request.QueryString);
                 var headers = new NameValueCollection { { "Authorization", context.Request.Headers["Authorization"] } };
                 var service = new Gps { Request = new MockHttpRequest { Headers = new NameValueCollectionWrapper(headers) } };
-                var result = typeof(Gps).GetMethod("Get", new[] { route.RequestType }).Invoke(service, new[] { request });
+                var result = typeof(Gps).GetMethod("Get", new[] { request.GetType() }).Invoke(service, new[] { request });
                 body = ServiceStack.Text.JsonSerializer.SerializeToString(result, result?.GetType() ?? typeof(object));
             }
             catch (Exception e)

@@ -495,8 +495,8 @@ namespace GuestProfileService.ServiceModel
         public DateTime? EndDate { get; set; }
     }
 
-    [Route("/v1/searchhistory/id/{SSOUserId}", "GET")]
-    [Route("/v1/searchhistory/session/{SSOSessionId}", "GET")]
+    [Route("/v1/searchhistory/id/{UserId}", "GET")]
+    [Route("/v1/searchhistory/session/{SessionId}", "GET")]
     [Route("/v1/searchhistory/date", "GET")]
     public class SearchHistoryRequest : IReturn<List<SearchHistory>>
     {

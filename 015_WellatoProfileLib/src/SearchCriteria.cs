@@ -139,7 +139,7 @@ namespace Wellato.ProfileLib
 		public static SearchCriteria SearchByPhone(string phone, string firstName, string lastName, bool globalProfile = false, string requestOrigin = null)
 		{
 			var _scriteria = new SearchCriteria();
-			_scriteria.Type = GuestSearchType.Email;
+			_scriteria.Type = GuestSearchType.Phone;
 			_scriteria.Identifier1 = firstName;
 			_scriteria.Identifier2 = lastName;
 			_scriteria.Identifier3 = phone;
@@ -154,7 +154,7 @@ namespace Wellato.ProfileLib
 		public static SearchCriteria SearchByReservation(string reservationId, bool globalProfile = false, string requestOrigin = null)
 		{
 			var _scriteria = new SearchCriteria();
-			_scriteria.Type = GuestSearchType.Profile;
+			_scriteria.Type = GuestSearchType.Reservation;
 			_scriteria.Identifier1 = reservationId;
 			_scriteria.Identifier2 = null;
 			_scriteria.Identifier3 = null;

@@ -27,7 +27,7 @@ namespace GuestProfileService
                     EnableResponseTracking = true,
                     Capacity = 100,
                     AtRestPath = "/RequestLogs",
-                    RequiredRoles = null
+                    RequiredRoles = new[] { ServiceStack.Configuration.RoleNames.Admin }
                 });
             }
             SetConfig(new HostConfig

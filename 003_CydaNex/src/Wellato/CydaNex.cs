@@ -87,6 +87,8 @@ namespace Wellato
             DocumentReference triggerRef = GetTriggerDocument(subscriberId1, subscriberId2, clientId);
             CollectionReference collRef = triggerRef.Parent;
 
+            // The queued entries go with the subscription, or they would come back on a new one.
+            Task.WaitAll(DeleteCollection(triggerRef.Collection("pending")));
             Task.WaitAll(triggerRef.DeleteAsync());
         }
         

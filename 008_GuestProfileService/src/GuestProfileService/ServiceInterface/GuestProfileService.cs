@@ -835,7 +835,7 @@ namespace GuestProfileService.ServiceInterface
         {
             string dateFormatA = null;
 
-            if (profileDal != null && engageDal != null)
+            if (profileDal != null && engageDal != null && Authenticate(Request.Headers["Authorization"]))
             {
                 var property = request.WellatoPropertyId;
                 if (string.IsNullOrEmpty(property))
@@ -911,7 +911,8 @@ namespace GuestProfileService.ServiceInterface
                         request.IdType
                 );
 
-                r.Success = profiles.Any();
+                // An invalid search gives no list.
+                r.Success = profiles != null && profiles.Any();
                 r.HistoryId = fk_history;
                 r.Results = profiles;
 
@@ -973,7 +974,10 @@ namespace GuestProfileService.ServiceInterface
 
 			// if given email or phone search with no other criteria then return all the profiles
 			if ((searchType == GuestSearchType.Email || searchType == GuestSearchType.Phone) && (identifier3 == null))
+			{
 				searchType = GuestSearchType.Name;
+				search.Type = GuestSearchType.Name;
+			}
 
             if (((searchType == GuestSearchType.Email || searchType == GuestSearchType.Phone) && search.Identifier3 != null)
                 || ((searchType == GuestSearchType.Id
@@ -1036,7 +1040,7 @@ namespace GuestProfileService.ServiceInterface
         public HistoryReqResults Get(HistoryRequest request)
         {
             HistoryReqResults r = new HistoryReqResults();
-            if (engageDal != null)
+            if (engageDal != null && Authenticate(Request.Headers["Authorization"]))
             {
                 try
                 {
@@ -1618,7 +1622,7 @@ namespace GuestProfileService.ServiceInterface
 			Session session = null;
 
 			SearchCriteria search = GetSearchCriteria(request);
-            if (search != null)
+            if (search != null && Authenticate(Request.Headers["Authorization"]))
             {
                 log.DebugFormat("Trigger for {0} - {1}/{2}/{3}", search.Type, search.Identifier1, search.Identifier2, search.Identifier3);
 
@@ -1693,7 +1697,7 @@ namespace GuestProfileService.ServiceInterface
 
             }
             else
-                log.Debug("Trigger profile could not resolve search crtieria");
+                log.Debug("Trigger profile not authorized, or could not resolve search crtieria");
             // track for statistics
             stopwatch.Stop();
             try

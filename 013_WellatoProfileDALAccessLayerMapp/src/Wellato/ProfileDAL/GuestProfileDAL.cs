@@ -149,7 +149,7 @@ namespace Wellato.ProfileDAL
 							  where CustomerId in ({customerId})
 
 							--Activities
-							SELECT ActivityName, StartDate, ActivityDescription, WellatoPropertyID, SourceStayId 
+							SELECT CustomerId, ActivityName, StartDate, ActivityDescription, WellatoPropertyID, SourceStayId 
 							  FROM dbo.D_CUSTOMER_STAY_ACTIVITIES WITH (NOLOCK) 
 							  WHERE CustomerId in ({customerId})
 
@@ -416,7 +416,6 @@ namespace Wellato.ProfileDAL
         private static Dictionary<int, List<T>> LoadBulkCollection<T>(SqlDataReader reader)
         {
             var result = new Dictionary<int, List<T>>();
-            if (!HasColumn(reader, "CustomerId")) return result;
             while (reader.Read())
             {
                 // Every result set passed here must carry a non-null int CustomerId column, or the
@@ -666,7 +665,7 @@ namespace Wellato.ProfileDAL
             List<int> capturedProfiles = new List<int>();
             // The bulk query has no RFMScore column.
             bool hasRfmScore = HasColumn(rdr, "RFMScore");
-            while (rdr.Read() && (resultsLimit < 1 || count <= resultsLimit))
+            while (rdr.Read() && (resultsLimit < 1 || count < resultsLimit))
             {
               
                 if (!capturedProfiles.Contains((int)rdr["CustomerId"]))
@@ -1244,15 +1243,14 @@ namespace Wellato.ProfileDAL
             and RecordStatus='Active'";
                 cmd.Parameters.Add(new SqlParameter("@customerId", customerId));
 
-                // The reader is closed inside the lock once all rows are read. An exception while
-                // reading is logged and the rows read so far are returned.
-                SqlDataReader rdr = cmd.ExecuteReader();
-
+                // The reader is opened and closed inside the lock, also when a read fails. An
+                // exception is logged and the rows read so far are returned.
                 var itemList = new List<LoyaltyId>();
                 try
                 {
                     lock (connection)
                     {
+                        using (SqlDataReader rdr = cmd.ExecuteReader())
                         while (rdr.Read())
                         {
                             if (rdr["MembershipId"] != DBNull.Value)
@@ -1268,7 +1266,6 @@ namespace Wellato.ProfileDAL
                                 });
                             }
                         }
-                        rdr.Close();
                     }
                 }
                 catch (Exception ex)
@@ -1324,8 +1321,8 @@ where dc.CustomerID = @customerId";
                                 var tierLevel = (int)rdr["tier_level_sequence"];
                                 var tierDispDesc = (string)rdr["Display"];
 
-                                // Each tier row adds four entries under Key "OMS". Any exception
-                                // is swallowed, and the entries gathered so far are returned.
+                                // Each tier row adds four entries under Key "OMS". An exception is
+                                // logged, and the entries gathered so far are returned.
                                 metadata.Add(new ProfileMetadata { Value = tierId.ToString(), Name = "TierId", Key = "OMS" });
                                 metadata.Add(new ProfileMetadata { Value = tierDesc, Name = "Description", Key = "OMS" });
                                 metadata.Add(new ProfileMetadata { Value = tierLevel.ToString(), Name = "LevelSequence", Key = "OMS" });
@@ -1335,9 +1332,9 @@ where dc.CustomerID = @customerId";
                         
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    log.Error(string.Format("Could not retrieve OMS tier data for customerId = {0}", profile.ProfileInternalId), ex);
                 }
                 return metadata;
             }
@@ -1387,9 +1384,9 @@ and pm.CustomerID=@customerId";
 
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    log.Error(string.Format("Could not retrieve OMS host data for customerId = {0}", profile.ProfileInternalId), ex);
                 }
                 return metadata;
             }
@@ -1722,7 +1719,8 @@ and pm.CustomerID=@customerId";
                 query += AssembleQuery(homeConfigs);
             }
 
-            if (Connect())
+            // Without home configs there is no query, and the summary stays empty.
+            if (query != string.Empty && Connect())
             {
                 using (SqlCommand cmd = new SqlCommand(query, connection))
                 {
@@ -1883,7 +1881,7 @@ and pm.CustomerID=@customerId";
                             namePrefix = profile.Salutation,
                             nameSuffix = null,
                             title = profile.Title,
-                            email = profile.EmailAddresses.FirstOrDefault(x => x.RecordStatus == ProfileStatus.Active && !string.IsNullOrEmpty(x.EmailAddress)).EmailAddress,
+                            email = profile.EmailAddresses.FirstOrDefault(x => x.RecordStatus == ProfileStatus.Active && !string.IsNullOrEmpty(x.EmailAddress))?.EmailAddress,
                             telephone = profile.PhoneNumbers.Select(x => new TCPhone { phoneNumber = x.Phone, phoneUseType = x.PhoneType }).ToList(),
                             address = profile.Addresses.Select(x => new TCAddress
                             {
