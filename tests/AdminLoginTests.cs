@@ -72,18 +72,16 @@ namespace Tests
         }
 
         /// <summary>The application a session was opened for, from the SSO replacement's data file.</summary>
-        public string SessionApplication(string sessionId)
-        {
-            var text = File.ReadAllText(Path.Combine(Root, ".run/sso/sso.json"));
-            var m = Regex.Match(text, "\"SessionId\": \"" + Regex.Escape(sessionId) + "\"[^}]*?\"ApplicationId\": \"(\\w+)\"");
-            return m.Success ? m.Groups[1].Value : null;
-        }
+        public string SessionApplication(string sessionId) => DataField("SessionId", sessionId, "ApplicationId");
 
         /// <summary>The application that registered a user, from the SSO replacement's data file.</summary>
-        public string RegisteredBy(string userId)
+        public string RegisteredBy(string userId) => DataField("UserId", userId, "RegisteredBy");
+
+        /// <summary>A field of the entry of the SSO replacement's data file whose key field has the given value.</summary>
+        string DataField(string key, string value, string field)
         {
             var text = File.ReadAllText(Path.Combine(Root, ".run/sso/sso.json"));
-            var m = Regex.Match(text, "\"UserId\": \"" + Regex.Escape(userId) + "\"[^}]*?\"RegisteredBy\": \"(\\w+)\"");
+            var m = Regex.Match(text, "\"" + key + "\": \"" + Regex.Escape(value) + "\"[^}]*?\"" + field + "\": \"(\\w+)\"");
             return m.Success ? m.Groups[1].Value : null;
         }
     }
