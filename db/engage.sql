@@ -1,6 +1,6 @@
 -- Engage (connection strings PromptDB and engage): groups, rule sets, rules and prompts of the prompt service,
 -- guests' responses, special requests, search history, client timings, banner/home/temp-table configuration.
--- Read and written by EngageDAL (011). PostgreSQL 15, loaded into the database "engage".
+-- Read and written by EngageDAL. PostgreSQL 15, loaded into the database "engage".
 -- Identifiers are unquoted, so they fold to lower case and match the DAL's names in any case.
 -- Stored procedures are PL/pgSQL functions: parameters without '@', inputs DEFAULT NULL, OUTPUT as INOUT,
 -- result sets as OUT refcursor rs1..rsN, the rows affected that callers test as OUT _rowcount

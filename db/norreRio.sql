@@ -1,5 +1,5 @@
 -- norreRio: the guest profile warehouse (customers, stays, memberships, contact data, RFM,
--- preferences, policies, properties ...) read by GuestProfileDAL (013) and written by its
+-- preferences, policies, properties ...) read by GuestProfileDAL and written by its
 -- ecx_UpdatePromptContactInfo. PostgreSQL 15, loaded into the database "norrerio".
 -- Identifiers are unquoted, so they fold to lower case and match the DAL's names in any case.
 -- Stored procedures are PL/pgSQL functions: parameters without '@', inputs DEFAULT NULL,

@@ -13,6 +13,6 @@ while read -r app dir; do
   "$SSO" register "$app" "$ROOT/.run/sso/$app.xml" >/dev/null || { echo "could not register $app with the SSO replacement" >&2; exit 1; }
   echo "SSO application $app registered (key container $container)"
 done <<EOF
-EngageAdminUI 009_PromptAdminUI
-SubscriberService 016_GuestProfileService
+EngageAdminUI PromptAdmin.UI
+SubscriberService GuestProfileService
 EOF

@@ -5,10 +5,10 @@ ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 RUN="$ROOT/.run/web"
 mkdir -p "$RUN" "$ROOT/.run/logs"
 # name  nginx-port  fastcgi-port  site folder
-APPS="PromptService 8081 9081 014_PromptService
-GuestProfileService 8082 9082 016_GuestProfileService
-PromptAdminUI 8083 9083 009_PromptAdminUI
-Engage 8084 9084 006_Engage"
+APPS="PromptService 8081 9081 PromptService
+GuestProfileService 8082 9082 GuestProfileService
+PromptAdminUI 8083 9083 PromptAdmin.UI
+Engage 8084 9084 Engage"
 
 stop() {
   [ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null

@@ -13,7 +13,7 @@ using HistoryRecord = GuestProfileService.ServiceModel.HistoryRecord;
 namespace Tests
 {
     /// <summary>
-    /// EngageDAL (011) on the engage and template databases, for what PromptServiceTests and GuestProfileServiceTests
+    /// EngageDAL on the engage and template databases, for what PromptServiceTests and GuestProfileServiceTests
     /// do not reach. Its groups ("DAL9 ... run") are made inactive at once, since the rules assembly compiles every
     /// active group's rules, and are deleted at the end; rows keyed by a group or guest use the ids Own and Guest.
     /// </summary>
@@ -284,7 +284,7 @@ namespace Tests
         }
     }
 
-    /// <summary>NorreRioAppDbDAL (010) inside PromptService's site domain, where ConfigurationManager has "appDb".</summary>
+    /// <summary>NorreRioAppDbDAL inside PromptService's site domain, where ConfigurationManager has "appDb".</summary>
     public class AppDbDriver : MarshalByRefObject
     {
         readonly NorreRioAppDbDAL dal = new NorreRioAppDbDAL();
@@ -306,7 +306,7 @@ namespace Tests
     /// </summary>
     public class AppDbSite : IDisposable
     {
-        public readonly AppDbDriver App = SiteDomain.Create<AppDbDriver>("014_PromptService");
+        public readonly AppDbDriver App = SiteDomain.Create<AppDbDriver>("PromptService");
 
         public AppDbSite()
         {

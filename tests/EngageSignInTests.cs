@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Engage (006) as a browser uses it: the site served by scripts/web.sh on 127.0.0.1:8084, signing in through the
+    /// Engage as a browser uses it: the site served by scripts/web.sh on 127.0.0.1:8084, signing in through the
     /// Okta replacement (127.0.0.1:8443), agents' access and login attempts in appDb (the SQL Server replacement).
     /// </summary>
     public class EngageSite

@@ -161,7 +161,7 @@ namespace Tests
         }
     }
 
-    /// <summary>GuestProfileDAL (013) and DalveFenDAL (001) against the SQL Server replacement.</summary>
+    /// <summary>GuestProfileDAL and DalveFenDAL against the SQL Server replacement.</summary>
     public class GuestProfileDalTests : IClassFixture<GuestWarehouseRows>, IDisposable
     {
         readonly GuestProfileDAL dal = new GuestProfileDAL(GuestWarehouseRows.NorreRio);

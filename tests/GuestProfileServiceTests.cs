@@ -5,13 +5,13 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// GuestProfileService (016 + 008) run behind ServiceStack's licence check: the service class inside the site's
+    /// GuestProfileService run behind ServiceStack's licence check: the service class inside the site's
     /// application domain (GuestProfileServiceDriver), against the SQL, MongoDB, Okta and Firestore replacements,
     /// with guests 2001-2002, stays R2001-R2002 at property 2100 and the engage group "Zephyr Hotel 2100".
     /// </summary>
     public class GuestProfileServiceSite
     {
-        public readonly GuestProfileServiceDriver Gps = SiteDomain.Create<GuestProfileServiceDriver>("016_GuestProfileService");
+        public readonly GuestProfileServiceDriver Gps = SiteDomain.Create<GuestProfileServiceDriver>("GuestProfileService");
         public readonly string Bearer = OktaToken.Bearer();
         public readonly int GroupId;
         static int? seededGroup;
@@ -361,7 +361,7 @@ namespace Tests
     /// </summary>
     public class GuestProfileServiceWithoutCydaNex
     {
-        public readonly GuestProfileServiceDriver Gps = SiteDomain.Create<GuestProfileServiceDriver>("016_GuestProfileService");
+        public readonly GuestProfileServiceDriver Gps = SiteDomain.Create<GuestProfileServiceDriver>("GuestProfileService");
         public readonly string Bearer = OktaToken.Bearer();
         public readonly int GroupId;
 

@@ -21,7 +21,7 @@ namespace Tests
     public class OktaTokenSites : PromptSite, IDisposable
     {
         public readonly GpsDriver Gps;
-        public OktaTokenSites() { Gps = SiteDomain.Create<GpsDriver>("016_GuestProfileService"); }
+        public OktaTokenSites() { Gps = SiteDomain.Create<GpsDriver>("GuestProfileService"); }
 
         public new void Dispose()
         {

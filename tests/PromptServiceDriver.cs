@@ -22,7 +22,7 @@ using Ps = PromptService.ServiceInterface.PromptService;
 namespace Tests
 {
     /// <summary>
-    /// Runs PromptService inside its site's application domain (SiteDomain "014_PromptService"). Start does what
+    /// Runs PromptService inside its site's application domain (SiteDomain "PromptService"). Start does what
     /// Global.Application_Start does after AppHost.Init, which stops at ServiceStack's licence check. Call hands a
     /// request DTO (as JSON) to the service's Get/Post method for its type, on a new service instance with a
     /// ServiceStack request carrying the headers, and gives back the result as JSON.
@@ -165,7 +165,7 @@ namespace Tests
 
     /// <summary>
     /// The part of GuestProfileService's host that PromptService's GetPrompts and GetPrompts2 reach over HTTP
-    /// (its web.config's GuestEndpoint), run inside that site's domain (SiteDomain "016_GuestProfileService")
+    /// (its web.config's GuestEndpoint), run inside that site's domain (SiteDomain "GuestProfileService")
     /// since the real host stops at ServiceStack's licence check: an HttpListener that binds a GET on
     /// GuestRequest's or GuestRequest3's routes to the request DTO as ServiceStack does (path, then query
     /// string), hands it to a GuestProfileService with the caller's Authorization header, and writes the

@@ -74,10 +74,10 @@ namespace Tests
                 "@arrive", DateTime.Today.AddDays(daysAgo), "@depart", DateTime.Today.AddDays(daysAgo + 2));
         }
 
-        /// <summary>A new domain for 014_PromptService with Application_Start's statics set, after the builder's first build unless told not to wait.</summary>
+        /// <summary>A new domain for PromptService with Application_Start's statics set, after the builder's first build unless told not to wait.</summary>
         public PromptServiceDriver StartService(bool waitForBuild = true)
         {
-            var driver = SiteDomain.Create<PromptServiceDriver>("014_PromptService");
+            var driver = SiteDomain.Create<PromptServiceDriver>("PromptService");
             domains.Add(driver.Domain);
             services.Add(driver);
             driver.Start();
@@ -91,7 +91,7 @@ namespace Tests
         {
             if (guests == null && guestsError == null)
             {
-                guests = SiteDomain.Create<GuestProfileHost>("016_GuestProfileService");
+                guests = SiteDomain.Create<GuestProfileHost>("GuestProfileService");
                 domains.Add(guests.Domain);
                 try { guests.Start(Admin.GuestEndpoint); }
                 catch (Exception e) { guestsError = "GuestEndpoint " + Admin.GuestEndpoint + " cannot be listened on (scripts/web.sh's nginx serves it?): " + e.Message; }

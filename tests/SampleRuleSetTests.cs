@@ -10,7 +10,7 @@ using static Tests.RuleEngineTests;
 namespace Tests
 {
     /// <summary>
-    /// The six sample rule sets of Wellato.Prompts (002), one group of cases per rule set.
+    /// The six sample rule sets of Wellato.Prompts, one group of cases per rule set.
     /// </summary>
     public class SampleRuleSetTests
     {
