@@ -80,10 +80,10 @@ namespace Wellato.SSO
 
                 // The serializer is built from the runtime type of sig, so a subclass is written
                 // with its own contract.
-                DataContractJsonSerializer serReqchallenge = new DataContractJsonSerializer(sig.GetType());
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(sig.GetType());
                 using (var stream = verifyAppRequest.GetRequestStream())
                 {
-                    serReqchallenge.WriteObject(stream, sig);
+                    serializer.WriteObject(stream, sig);
                 }
 
                 // GetResponse throws WebException on error status codes. Those end up in the
@@ -92,11 +92,11 @@ namespace Wellato.SSO
 
                 if (webResponse.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    serReqchallenge = new DataContractJsonSerializer(typeof(bool));
+                    serializer = new DataContractJsonSerializer(typeof(bool));
                     using (var stream = webResponse.GetResponseStream())
                     {
                         // The response body has to be a bare JSON boolean.
-                        ret = (bool)serReqchallenge.ReadObject(stream);
+                        ret = (bool)serializer.ReadObject(stream);
                     }
 
                     message = ret ? "Authentication succeeded" : "Authentication  failed";
