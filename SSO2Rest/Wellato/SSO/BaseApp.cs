@@ -193,7 +193,7 @@ namespace Wellato.SSO
                 provider = new RSACryptoServiceProvider(csp);
 
                 // Exporting touches the key, so load failures are raised inside this try.
-                var x = provider.ToXmlString(false);
+                provider.ToXmlString(false);
             }
             catch (Exception ex)
             {
