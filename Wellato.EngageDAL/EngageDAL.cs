@@ -724,7 +724,7 @@ WHERE r.Active=1 and o.Active=1";
         public Reaction GetReaction(string wellatoProfileId, int promptId)
         {
             // (Reaction)0 is returned for no connection, no recent row, or a null reaction.
-            var ret = (Reaction)0;
+            var ret = Reaction.Skipped;
             if (Connect())
             {
 
@@ -787,7 +787,7 @@ WHERE r.Active=1 and o.Active=1";
                     cmd.Parameters.Add(new SqlParameter("@pmsProfileId", response.PMSProfileId));
                     // The reaction is left out when it is the zero value, so the procedure's own
                     // default applies.
-                    if (response.UserReaction != (Reaction)0)
+                    if (response.UserReaction != Reaction.Skipped)
                         cmd.Parameters.Add(new SqlParameter("@reaction", response.UserReaction.ToString()));
                     cmd.Parameters.Add(new SqlParameter("@response", response.Value));
                     cmd.Parameters.Add(new SqlParameter("@profileSource", string.Empty));
