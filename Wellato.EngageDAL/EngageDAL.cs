@@ -283,7 +283,6 @@ namespace Wellato.EngageDAL
                     {
                         if (rdr.Read())
                         {
-                            var temp = (int)rdr["PK_Prompt"];
                             p = new Prompt();
                             p.Id = (int)rdr["PK_Prompt"];
                             p.Text = (string)rdr["Text"];
@@ -1183,7 +1182,6 @@ WHERE r.Active=1 and o.Active=1";
                     {
                         if (rdr.Read())
                         {
-                            var temp = (int)rdr["PK_RuleSet"];
                             ret = new RuleSet
                             {
                                 Id = (int)rdr["PK_RuleSet"],
@@ -1447,7 +1445,6 @@ WHERE r.Active=1 and o.Active=1";
                 {
                     while (rdr.Read())
                     {
-                        var temp = (int)rdr["PK_RuleSet"];
                         var rs = new RuleSet
                             {
                                 Id = (int) rdr["PK_RuleSet"],
