@@ -821,13 +821,13 @@ WHERE r.Active=1 and o.Active=1";
             // The T-SQL IF picks the filtered or the unfiltered select on the server. The bool
             // travels as a bit.
             // Both tables have DateCreated and LastUpdated; the prompt's come under names of their own.
-            const string linqRules = @"if @active = 1 Select *, p.DateCreated as PromptDateCreated, p.LastUpdated as PromptLastUpdated from Rules r WITH(NOLOCK) inner Join Prompts p WITH(NOLOCK) " + 
+            const string fetchRules = @"if @active = 1 Select *, p.DateCreated as PromptDateCreated, p.LastUpdated as PromptLastUpdated from Rules r WITH(NOLOCK) inner Join Prompts p WITH(NOLOCK) " + 
                 @"on p.PK_Prompt = r.FK_Prompt where r.FK_RuleSet = @rsId and r.Active = 1 " +
                 @"else Select *, p.DateCreated as PromptDateCreated, p.LastUpdated as PromptLastUpdated from Rules r WITH(NOLOCK) inner Join Prompts p WITH(NOLOCK) on p.PK_Prompt = r.FK_Prompt where r.FK_RuleSet = @rsId";
             
             if (Connect())
             {
-                using (SqlCommand cmd = new SqlCommand(linqRules, connection))
+                using (SqlCommand cmd = new SqlCommand(fetchRules, connection))
                 {
                     cmd.Parameters.Add(new SqlParameter("@rsId", rulesetId));
                     cmd.Parameters.Add(new SqlParameter("@active", onlyShowActive));
@@ -1128,20 +1128,20 @@ WHERE r.Active=1 and o.Active=1";
 
         public List<GroupView> GetSubGroupsForGroup(int groupId)
         {
-            List<GroupView> rulesets = new List<GroupView>();
+            List<GroupView> subGroups = new List<GroupView>();
             using (SqlCommand cmdSelect = new SqlCommand("Select * from Groups WITH(NOLOCK) where ParentGroup = @groupId", connection))
             {
                 try
                 {
                     cmdSelect.Parameters.Add(new SqlParameter("@groupId", groupId));
-                    rulesets = GetSubGroupsForGroup(cmdSelect);
+                    subGroups = GetSubGroupsForGroup(cmdSelect);
                 }
                 catch (Exception ex)
                 {
                     log.Error("Could not retrieve SubGroups", ex);
                 }
             }
-            return rulesets;
+            return subGroups;
         }
 
         public List<RuleSet> GetRuleSetsForGroup(int groupId, bool onlyShowActive = false)
@@ -1536,8 +1536,8 @@ WHERE r.Active=1 and o.Active=1";
                 {
                     try
                     {
-                        using (var cmdReactionQuery = new SqlCommand(query, templateConnection))
-                        using (var rdr = cmdReactionQuery.ExecuteReader())
+                        using (var cmdTemplateQuery = new SqlCommand(query, templateConnection))
+                        using (var rdr = cmdTemplateQuery.ExecuteReader())
                         {
                             while (rdr.Read())
                             {
