@@ -115,7 +115,7 @@ namespace EngageCommon
         {
             try
             {
-                const string updateQuery = @"INSERT INTO dbo.WellatoAdmin_Users_LoginAttempts (Email, UserId, AttemptTimeStamp, AttemptIPAddress, ResultCode) VALUES (@email, @userId, @attemptTimeStamp, @attemptIpAddress, @resultCode)";
+                const string insertQuery = @"INSERT INTO dbo.WellatoAdmin_Users_LoginAttempts (Email, UserId, AttemptTimeStamp, AttemptIPAddress, ResultCode) VALUES (@email, @userId, @attemptTimeStamp, @attemptIpAddress, @resultCode)";
 
                 using (SqlConnection myConnection = new SqlConnection(ConfigurationManager.ConnectionStrings["appDb"]?.ConnectionString))
                 {
@@ -129,7 +129,7 @@ namespace EngageCommon
                         resultCode = attempt.ResultCode.Id,
                     };
 
-                    myConnection.Query(updateQuery, parameters);
+                    myConnection.Query(insertQuery, parameters);
                 }
             }
             catch (Exception ex)
