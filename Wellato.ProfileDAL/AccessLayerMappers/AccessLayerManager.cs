@@ -23,9 +23,9 @@ namespace Wellato.ProfileDAL.AccessLayerMappers
             Add(new RFMDataDataMapper());
         }
 
-        private static void Add<T>(ITypeMapper<T> combiner)
+        private static void Add<T>(ITypeMapper<T> mapper)
         {
-            Mappers.Add(typeof(T), combiner);
+            Mappers.Add(typeof(T), mapper);
         }
 
         private static ITypeMapper<T> Get<T>()
