@@ -1368,17 +1368,17 @@ and pm.CustomerID=@customerId";
                                 // Null names format as empty text. A null first name with last
                                 // name "Smith" gives " Smith". Each host row adds five entries
                                 // under Key "Host".
-                                var mdh1 = new ProfileMetadata { Value = string.Format("{0} {1}", fname, lname), Name = "Host", Key = "Host" };
-                                var mdh2 = new ProfileMetadata { Name = "Email Address", Key = "Host", Value = HackyStringToMailTo(GetStringOrNull(rdr, "email")) };
-                                var mdh3 = new ProfileMetadata { Name = "Phone Number", Key = "Host", Value = GetStringOrNull(rdr, "telephone") };
-                                var mdh4 = new ProfileMetadata { Name = "SMS Number", Key = "Host", Value = GetStringOrNull(rdr, "sms_digits") };
-                                var mdh5 = new ProfileMetadata { Name = "Chat Link", Key = "Host", Value = HackyStringToUrl(GetStringOrNull(rdr, "chat_url")) };
+                                var hostName = new ProfileMetadata { Value = string.Format("{0} {1}", fname, lname), Name = "Host", Key = "Host" };
+                                var hostEmail = new ProfileMetadata { Name = "Email Address", Key = "Host", Value = HackyStringToMailTo(GetStringOrNull(rdr, "email")) };
+                                var hostPhone = new ProfileMetadata { Name = "Phone Number", Key = "Host", Value = GetStringOrNull(rdr, "telephone") };
+                                var hostSms = new ProfileMetadata { Name = "SMS Number", Key = "Host", Value = GetStringOrNull(rdr, "sms_digits") };
+                                var hostChatLink = new ProfileMetadata { Name = "Chat Link", Key = "Host", Value = HackyStringToUrl(GetStringOrNull(rdr, "chat_url")) };
 
-                                metadata.Add(mdh1);
-                                metadata.Add(mdh2);
-                                metadata.Add(mdh3);
-                                metadata.Add(mdh4);
-                                metadata.Add(mdh5);
+                                metadata.Add(hostName);
+                                metadata.Add(hostEmail);
+                                metadata.Add(hostPhone);
+                                metadata.Add(hostSms);
+                                metadata.Add(hostChatLink);
                             }
                         }
 
