@@ -763,15 +763,13 @@ namespace Wellato.ProfileDAL
                     }
                     tempProfile.PhoneNumbers = phoneList.ToArray();
 
-                    var tempRfmData = new RFMData
+                    tempProfile.RFM = new RFMData
                     {
                         TotalStays = rdr["Frequency"] == DBNull.Value ? 0 : (int)rdr["Frequency"],
                         TotalNights = rdr["TotalNights"] == DBNull.Value ? 0 : (int)rdr["TotalNights"],
                         DaysSinceLastStay = rdr["Recency"] == DBNull.Value ? 0 : (int)rdr["Recency"],
                         TotalSpend = rdr["Monetary"] == DBNull.Value ? 0M : ((decimal)rdr["Monetary"]),
                     };
-
-                    tempProfile.RFM = tempRfmData;
 
                     //LoyaltyIds
                     if (rdr["MembershipID"] != DBNull.Value)
@@ -1431,7 +1429,7 @@ and pm.CustomerID=@customerId";
                             {
                                 // Each column is cast directly, so a NULL in any of them throws
                                 // InvalidCastException for the whole search.
-                                var tempRsvn = new Reservation
+                                res.Add(new Reservation
                                 {
                                     ProfileInternalId = (int)rdr["CustomerID"],
                                     ProfileGlobalId = (int)rdr["GlobalCustomerId"],
@@ -1461,8 +1459,7 @@ and pm.CustomerID=@customerId";
                                     StayNights = (int)rdr["StayNights"],
                                     ReservationAgent = (string)rdr["ResAgent"],
                                     CheckinAgent = (string)rdr["CheckinAgent"],
-                                };
-                                res.Add(tempRsvn);
+                                });
                             }
                         }
                     }
@@ -1839,8 +1836,7 @@ and pm.CustomerID=@customerId";
                         {
                             while (rdr.Read())
                             {
-                                var iconByte = (string)rdr["iconByte"];
-                                output.Add(iconByte);
+                                output.Add((string)rdr["iconByte"]);
                             }
                         }
                     }
@@ -1865,7 +1861,7 @@ and pm.CustomerID=@customerId";
                 ResultsLimit = 20
             }, fullProfiles: true, verbose: false))
             {
-                var tempGuestBas = new TravelClickGuestInfo
+                combined.Add(new TravelClickGuestInfo
                 {
                     uniqueId = new TCId
                     {
@@ -1896,8 +1892,7 @@ and pm.CustomerID=@customerId";
                             }).ToList(),
                         }
                     }
-                };
-                combined.Add(tempGuestBas);
+                });
             }
             
             return combined;
