@@ -1806,7 +1806,7 @@ and pm.CustomerID=@customerId";
         {
             // Only int values count. DBNull and any other type return null, which LoadHomeInfo
             // reads as "no value".
-            var rawValue = rdr[name.ToString()];
+            var rawValue = rdr[name];
             if (rawValue == DBNull.Value) return null;
             if (rawValue is int) return (int)rawValue;
 
