@@ -405,14 +405,14 @@ namespace Wellato.ProfileDAL
             }
         }
 
-        /// <summary>
-        /// Load a Dictionary<int, List<T>> where the int key is the ProfileId
-        /// </summary>
         private static bool HasColumn(SqlDataReader reader, string name)
         {
             return Enumerable.Range(0, reader.FieldCount).Any(i => string.Equals(reader.GetName(i), name, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// Load a Dictionary<int, List<T>> where the int key is the ProfileId
+        /// </summary>
         private static Dictionary<int, List<T>> LoadBulkCollection<T>(SqlDataReader reader)
         {
             var result = new Dictionary<int, List<T>>();
