@@ -9,7 +9,6 @@ using System.Web.Hosting;
 using Wellato.EngageDAL;
 using Wellato.PromptLib;
 using log4net;
-using BuildResults = Wellato.PromptLib.RuleParser.BuildStatus;
 
 namespace PromptService.ServiceInterface
 {
@@ -107,7 +106,7 @@ namespace PromptService.ServiceInterface
                                 // holding BuildLock never see a half-built evaluator.
                                 BuildLock.EnterWriteLock();
                                 List<Group> groups;
-                                BuildResults results;
+                                RuleParser.BuildStatus results;
                                 DateTime buildStart = DateTime.Now;
 
                                 try
