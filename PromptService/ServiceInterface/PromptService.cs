@@ -137,18 +137,18 @@ namespace PromptService.ServiceInterface
             var token = authHeader.Substring("Bearer ".Length);
             Task.Run(async () =>
             {
-                var claimsPrincipal = await ValidateToken(token, issuer, configurationManager);
+                var validatedToken = await ValidateToken(token, issuer, configurationManager);
                     string supportedAlgorithm = SecurityAlgorithms.RsaSha256;
 
-                    if (claimsPrincipal?.Header?.Alg == null || claimsPrincipal?.Header?.Alg != supportedAlgorithm)
+                    if (validatedToken?.Header?.Alg == null || validatedToken?.Header?.Alg != supportedAlgorithm)
                     {
                         log.Error($"{new SecurityTokenValidationException("The alg must be RS256.").Message}");
                     }
 
-                    var subject = claimsPrincipal?.Subject;
+                    var subject = validatedToken?.Subject;
                     if (!string.IsNullOrEmpty(subject)) currentUser = subject;
                     int companyID = Int32.Parse(System.Configuration.ConfigurationManager.AppSettings["CompanyID"]);
-                    if (claimsPrincipal != null)
+                    if (validatedToken != null)
                     {
                         success = norrerioDal.CheckUserAccessByCompanyId(subject, companyID);
                         if (success)
@@ -835,9 +835,9 @@ namespace PromptService.ServiceInterface
             var tokenHandler = new JwtSecurityTokenHandler();
             try
             {
-                SecurityToken claimsPrincipal;
-                tokenHandler.ValidateToken(token, tokenValidationParameters, out claimsPrincipal);
-                return claimsPrincipal as JwtSecurityToken;
+                SecurityToken validatedToken;
+                tokenHandler.ValidateToken(token, tokenValidationParameters, out validatedToken);
+                return validatedToken as JwtSecurityToken;
             }
             catch (SecurityTokenValidationException)
             {
