@@ -781,9 +781,9 @@ namespace PromptService.ServiceInterface
 
                     if (!string.IsNullOrEmpty(responseProperties.Prompt.Collects))
                     {
-                        string optStatus;
-                        ProfileDAL.UpdateCustomerContact(responseProperties, pkResponse, out optStatus);
-                        DalveFenDAL.UpdateProfileContactMethod(responseProperties, pkResponse, optStatus);
+                        string wellatoPropertyId;
+                        ProfileDAL.UpdateCustomerContact(responseProperties, pkResponse, out wellatoPropertyId);
+                        DalveFenDAL.UpdateProfileContactMethod(responseProperties, pkResponse, wellatoPropertyId);
                         promptDal.UpdateResponseSyncDate(pkResponse, DateTime.Now);
                     }
 
