@@ -231,7 +231,7 @@ namespace PromptService.ServiceInterface
                                 httpReq.Headers.Add("AUTHORIZATION", Request.Headers["Authorization"]);
                             };
 
-                            GuestRequest3 request1 = new GuestRequest3
+                            GuestRequest3 guestRequest = new GuestRequest3
                             {
                                 SearchType = request.Search.ToLower() == "profile" ? GuestSearchType.Profile : GuestSearchType.Reservation,
                                 Identifier1 = request.SearchId,
@@ -245,10 +245,10 @@ namespace PromptService.ServiceInterface
                             SearchFilterType sfilter;
                             if (!string.IsNullOrEmpty(request.SearchFilter) && Enum.TryParse(request.SearchFilter, out sfilter))
                             {
-                                request1.SearchFilter = sfilter;
+                                guestRequest.SearchFilter = sfilter;
                             }
 
-                            GuestRequestResults response = client.Get(request1);
+                            GuestRequestResults response = client.Get(guestRequest);
 
                             int promptCount = ConfigurationManager.AppSettings["promptCount"] == null ? 3 : Int32.Parse(ConfigurationManager.AppSettings["promptCount"]);
 
@@ -320,7 +320,7 @@ namespace PromptService.ServiceInterface
                             {
                                 httpReq.Headers.Add("AUTHORIZATION", Request.Headers["Authorization"]);
                             };
-                            GuestRequest request1 = new GuestRequest
+                            GuestRequest guestRequest = new GuestRequest
                             {
                                 SearchType = request.Search.ToLower() == "profile" ? GuestSearchType.Profile : GuestSearchType.Reservation,
                                 Identifier1 = request.SearchId,
@@ -333,10 +333,10 @@ namespace PromptService.ServiceInterface
                             SearchFilterType sfilter;
                             if (!string.IsNullOrEmpty(request.SearchFilter) && Enum.TryParse(request.SearchFilter, out sfilter))
                             {
-                                request1.SearchFilter = sfilter;
+                                guestRequest.SearchFilter = sfilter;
                             }
 
-                            List<Profile> response = client.Get(request1);
+                            List<Profile> response = client.Get(guestRequest);
                             
                             int promptCount = ConfigurationManager.AppSettings["promptCount"] == null ? 3 : Int32.Parse(ConfigurationManager.AppSettings["promptCount"]);
 
