@@ -301,7 +301,7 @@ namespace PromptService.ServiceInterface
         }
         public List<Prompt> Get(GetPrompts request)
         {
-            List<Prompt> g = new List<Prompt>();
+            List<Prompt> prompts = new List<Prompt>();
 
             try
             {
@@ -344,7 +344,7 @@ namespace PromptService.ServiceInterface
 
                             if (response.Count > 0 && builder.Evaluator != null)
                             {
-                                g = builder.Evaluator.Evaluate(request.GroupId, response[0], promptCount);
+                                prompts = builder.Evaluator.Evaluate(request.GroupId, response[0], promptCount);
                             }
                             else if(response.Count == 0)
                             {
@@ -352,7 +352,7 @@ namespace PromptService.ServiceInterface
                                 p.Id = 0;
                                 p.RuleId = 0;
                                 p.Text = string.Format("{0}{1} ID {2} not found", request.Search.Substring(0, 1).ToUpper(), request.Search.Substring(1).ToLower(), request.SearchId);
-                                g.Add(p);
+                                prompts.Add(p);
                             }
                             else
                             {
@@ -360,7 +360,7 @@ namespace PromptService.ServiceInterface
                                 p.Id = 0;
                                 p.RuleId = 0;
                                 p.Text = "There is a problem with the current ruleset";
-                                g.Add(p);
+                                prompts.Add(p);
                             }
                         }
                         finally
@@ -377,8 +377,8 @@ namespace PromptService.ServiceInterface
                 return null;
             }
 
-            log.DebugFormat("GetPrompts request returning {0} prompts", g.Count);
-            return g;
+            log.DebugFormat("GetPrompts request returning {0} prompts", prompts.Count);
+            return prompts;
         }
 
         public Group Post(UpdateRule request)
