@@ -35,12 +35,12 @@ namespace PromptService
                     // logs. Objects created before the throw stay set and the rest stay null.
                     string connString = System.Configuration.ConfigurationManager.ConnectionStrings["PromptDB"].ConnectionString;
                     string dalvefenConnString = System.Configuration.ConfigurationManager.ConnectionStrings["DalveFen"].ConnectionString;
-                    string engageConnString = System.Configuration.ConfigurationManager.ConnectionStrings["norreRio"].ConnectionString;
+                    string norrerioConnString = System.Configuration.ConfigurationManager.ConnectionStrings["norreRio"].ConnectionString;
                     string templateConnString = System.Configuration.ConfigurationManager.ConnectionStrings["TemplateDB"].ConnectionString;
 
                     dal = new Wellato.EngageDAL.EngageDAL(connString, this.Log, templateConnString);
                     this.dalvefenDal = new Wellato.DalveFenDAL.DalveFenDAL(dalvefenConnString, this.Log, null);
-                    this.profileDal = new Wellato.ProfileDAL.GuestProfileDAL(engageConnString, this.Log);
+                    this.profileDal = new Wellato.ProfileDAL.GuestProfileDAL(norrerioConnString, this.Log);
                     builder = new AssemblyBuilder(dal);
                 }
                 catch (Exception ex)

@@ -53,12 +53,12 @@ namespace Tests
             {
                 string connString = ConfigurationManager.ConnectionStrings["PromptDB"].ConnectionString;
                 string dalvefenConnString = ConfigurationManager.ConnectionStrings["DalveFen"].ConnectionString;
-                string engageConnString = ConfigurationManager.ConnectionStrings["norreRio"].ConnectionString;
+                string norrerioConnString = ConfigurationManager.ConnectionStrings["norreRio"].ConnectionString;
                 string templateConnString = ConfigurationManager.ConnectionStrings["TemplateDB"].ConnectionString;
 
                 dal = new Wellato.EngageDAL.EngageDAL(connString, Log, templateConnString);
                 dalvefenDal = new Wellato.DalveFenDAL.DalveFenDAL(dalvefenConnString, Log, null);
-                profileDal = new Wellato.ProfileDAL.GuestProfileDAL(engageConnString, Log);
+                profileDal = new Wellato.ProfileDAL.GuestProfileDAL(norrerioConnString, Log);
                 builder = new AssemblyBuilder(dal);
             }
             catch (Exception ex)
