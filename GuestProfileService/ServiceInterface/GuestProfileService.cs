@@ -85,20 +85,20 @@ namespace GuestProfileService.ServiceInterface
 			asm = Assembly.GetExecutingAssembly();
             log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-            var x = Path.Combine(HostingEnvironment.ApplicationPhysicalPath, "web.config");
+            var configFile = Path.Combine(HostingEnvironment.ApplicationPhysicalPath, "web.config");
 
-            System.Collections.ICollection log4nets = log4net.Config.XmlConfigurator.Configure(new FileInfo(x));
+            System.Collections.ICollection configMessages = log4net.Config.XmlConfigurator.Configure(new FileInfo(configFile));
 
             string log4netError = null;
-            if (log4nets.Count > 0)
+            if (configMessages.Count > 0)
             {
                 try
                 {
                     using (System.IO.StreamWriter sr = new StreamWriter(Path.Combine(HostingEnvironment.ApplicationPhysicalPath, @"logs\Log4NetStartup.log"), false))
                     {
                         sr.WriteLine("{0} --------------------", DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss"));
-                        foreach (var log4net in log4nets)
-                            sr.WriteLine(log4net);
+                        foreach (var message in configMessages)
+                            sr.WriteLine(message);
                     }
                 }
                 catch (Exception ex)
