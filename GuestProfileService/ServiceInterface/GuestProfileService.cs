@@ -363,24 +363,24 @@ namespace GuestProfileService.ServiceInterface
 
         private static BsonArray GetNameWildcardFilter(SearchCriteria search, out bool noNameSearch)
         {
-            var initName = search.Identifier1 ?? "";
-            if (initName.Length > 0 && initName.Substring(initName.Length - 1, 1) == "_")
-                initName = initName.Substring(0, initName.Length - 1);
+            var firstName = search.Identifier1 ?? "";
+            if (firstName.Length > 0 && firstName.Substring(firstName.Length - 1, 1) == "_")
+                firstName = firstName.Substring(0, firstName.Length - 1);
 
-            var finalName = search.Identifier2 ?? "";
-            if (finalName.Length > 0 && finalName.Substring(finalName.Length - 1, 1) == "_")
-                finalName = finalName.Substring(0, finalName.Length - 1);
+            var lastName = search.Identifier2 ?? "";
+            if (lastName.Length > 0 && lastName.Substring(lastName.Length - 1, 1) == "_")
+                lastName = lastName.Substring(0, lastName.Length - 1);
 
-            noNameSearch = string.IsNullOrWhiteSpace(finalName) && string.IsNullOrWhiteSpace(initName);
+            noNameSearch = string.IsNullOrWhiteSpace(lastName) && string.IsNullOrWhiteSpace(firstName);
             if (noNameSearch)
                 return null;
 
             var nameSearch = new BsonArray();
-            if (!string.IsNullOrWhiteSpace(initName))
-                nameSearch.Add(new BsonDocument { { "FirstName", new BsonDocument { { "$regex", "^" + initName }, { "$options", "i" } } } });
+            if (!string.IsNullOrWhiteSpace(firstName))
+                nameSearch.Add(new BsonDocument { { "FirstName", new BsonDocument { { "$regex", "^" + firstName }, { "$options", "i" } } } });
 
-            if (!string.IsNullOrWhiteSpace(finalName))
-                nameSearch.Add(new BsonDocument { { "LastName", new BsonDocument { { "$regex", "^" + finalName }, { "$options", "i" } } } });
+            if (!string.IsNullOrWhiteSpace(lastName))
+                nameSearch.Add(new BsonDocument { { "LastName", new BsonDocument { { "$regex", "^" + lastName }, { "$options", "i" } } } });
 
             return nameSearch;
         }
