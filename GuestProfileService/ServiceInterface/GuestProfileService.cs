@@ -833,7 +833,7 @@ namespace GuestProfileService.ServiceInterface
 
         public DashboardSummary Get(GetPropertyDaily request)
         {
-            string dateFormatA = null;
+            string dateFormat = null;
 
             if (profileDal != null && engageDal != null && Authenticate(Request.Headers["Authorization"]))
             {
@@ -847,13 +847,13 @@ namespace GuestProfileService.ServiceInterface
                         return null;
                     }
                     property = group.WellatoPropertyId;
-                    dateFormatA = group.DateFormat;
+                    dateFormat = group.DateFormat;
                 }
 
-                DashboardSummary result = new DashboardSummary { DateFormat = dateFormatA };
+                DashboardSummary result = new DashboardSummary { DateFormat = dateFormat };
 
                 result = profileDal.GetPropertySummary(property, request.StartDate, request.EndDate, engageDal);
-                result.DateFormat = dateFormatA;
+                result.DateFormat = dateFormat;
 
                 return result;
             }
