@@ -274,7 +274,7 @@ namespace GuestProfileService.ServiceInterface
             var token = authHeader.Substring("Bearer ".Length);
             IdentityModelEventSource.ShowPII = false;
 
-            var thread = System.Threading.Tasks.Task.Run(async () =>
+            var validation = System.Threading.Tasks.Task.Run(async () =>
             {
                 var validatedToken = await ValidateToken(token,
                                                    Issuer,
@@ -291,7 +291,7 @@ namespace GuestProfileService.ServiceInterface
                 else Success = true;
                 return Success;
             });
-            thread.Wait();
+            validation.Wait();
             return Success;
         }
 
@@ -771,7 +771,7 @@ namespace GuestProfileService.ServiceInterface
         /// <returns>statistics</returns>
         public Statistics Get(GetStats request)
         {
-            var common = DateTime.Now.Subtract(new TimeSpan(0, 10, 0));
+            var tenMinutesAgo = DateTime.Now.Subtract(new TimeSpan(0, 10, 0));
             var perf = performance.Find(x => true).FirstOrDefault();
             return new Statistics
             {
@@ -1680,9 +1680,9 @@ namespace GuestProfileService.ServiceInterface
                         SubscriberId2 = subId2
                     };
 
-                    TriggerHandler.HasTriggerSubscriber(subId1, subId2, null, (results) =>
+                    TriggerHandler.HasTriggerSubscriber(subId1, subId2, null, (hasSubscriber) =>
                     {
-                        if (results)
+                        if (hasSubscriber)
                         {
                             int fk_history;
                             var ret = Search(search, subscriber, session, null, out fk_history, null, fullProfiles: false);
