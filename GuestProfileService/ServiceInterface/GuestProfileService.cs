@@ -664,7 +664,7 @@ namespace GuestProfileService.ServiceInterface
 
         public DeploymentInfo Any(Deployment request)
         {
-			var version = asm.GetName();
+			var assemblyName = asm.GetName();
 
             var connections = new List<DbConnectionInfo>();
             connections.Add(new DbConnectionInfo { Name = "norreRio", Host = profileDal.Server + "/" + profileDal.DB });
@@ -672,8 +672,8 @@ namespace GuestProfileService.ServiceInterface
 
             return new DeploymentInfo
             {
-                AssemblyName = version.Name,
-                Version = version.Version.ToString(3),
+                AssemblyName = assemblyName.Name,
+                Version = assemblyName.Version.ToString(3),
                 Host = System.Net.Dns.GetHostName(),
                 Connections = connections.ToArray(),
                 Dependencies = asm.GetModules(false).Map(x => new DependencyInfo { AssemblyName = x.Name, Version = x.Assembly.GetName().Version.ToString(3) }).ToArray()
