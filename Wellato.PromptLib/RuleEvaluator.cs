@@ -149,17 +149,17 @@ namespace Wellato.PromptLib
             if (groupLookup.ContainsKey(groupId))
             {
                 Group rootGroup = groupLookup[groupId];
-                Group child = !rootGroup.ParentId.HasValue ? null : groupLookup[rootGroup.ParentId.Value];
+                Group parent = !rootGroup.ParentId.HasValue ? null : groupLookup[rootGroup.ParentId.Value];
 
                 relevantGroups.Add(rootGroup);
 
                 //so we can include priority rules from any parents
-                while (child != null)
+                while (parent != null)
                 {
-                    relevantGroups.Add(child);
+                    relevantGroups.Add(parent);
                     // The parent chain must end at a group with no ParentId. A ParentId missing
                     // from groupLookup throws KeyNotFoundException, and a cycle never ends.
-                    child = !child.ParentId.HasValue ? null : groupLookup[child.ParentId.Value];
+                    parent = !parent.ParentId.HasValue ? null : groupLookup[parent.ParentId.Value];
                 }
             }
 
