@@ -123,8 +123,7 @@ namespace Wellato.Prompts
       var rules = new SortedList<int, Rule>();
       foreach (Rule rule in ruleSet.Rules)
       {
-        var r = rule;
-        rules.Add(r.Priority, r);
+        rules.Add(rule.Priority, rule);
       }
       string body = "";
       foreach (int priority in rules.Keys)
