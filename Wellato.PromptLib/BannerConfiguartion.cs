@@ -31,7 +31,7 @@ namespace Wellato.PromptLib
             /**Create Temp Tables*/
             var tempTablesToCreate = tempConfiguration.Where(c => configs.Any(b => b.TempTableName == c.TableName)).ToList();
             // Dropping first stops a table left over in the session from making the create fail.
-            string dropTables = string.Join(Environment.NewLine, tempTablesToCreate.Select(c => string.Format("IF OBJECT_ID('tempdb..#{0}') IS NOT NULL drop table #{0};", c.TableName)));
+            string dropTables = string.Join(Environment.NewLine, tempTablesToCreate.Select(c => string.Format(TempTableConfiguration.c_TableDrop, c.TableName)));
             string createTables = string.Join(Environment.NewLine, tempTablesToCreate.Select(c => c.Query.Replace("@@tmptable", c.TableName)));
 
             /**Banner Counts*/
