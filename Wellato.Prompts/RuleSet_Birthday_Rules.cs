@@ -21,7 +21,7 @@ namespace Wellato.Prompts
         /// </summary>
         public static int Evaluate(Profile profile, Group group)
         {
-            int i = -1;
+            int promptId = -1;
             try {
                 var email = profile.EmailAddresses.Length > 0 && !String.IsNullOrEmpty(profile.EmailAddresses[0].EmailAddress) ? profile.EmailAddresses[0].EmailAddress : null;
                 var latestCurrentOrFutureStay = profile.GuestSummary.StayHistory.Length > 0 ? profile.GuestSummary.StayHistory.ToList().Where(x => x.StayType == TypeOfStay.Future && x.StatusCode != "C").FirstOrDefault() : null;
@@ -54,14 +54,14 @@ namespace Wellato.Prompts
                     // counts.
                     if (birthday >= latestCurrentOrFutureStay.ArriveDate.Date && birthday <= latestCurrentOrFutureStay.DepartDate.Date)
                     {
-                        i = 25;
+                        promptId = 25;
                     }
                 }
             }
             catch (Exception e) {
                 throw new Exception("Error parsing rule Birthday_Rules ", e);
             }
-            return i;
+            return promptId;
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Wellato.Prompts
         /// </summary>
         public static int Evaluate(Profile profile, Group group)
         {
-            int i = -1;
+            int promptId = -1;
             try {
                 var email = profile.EmailAddresses.Length > 0 && !String.IsNullOrEmpty(profile.EmailAddresses[0].EmailAddress) ? profile.EmailAddresses[0].EmailAddress : null;
                 var latestCurrentOrFutureStay = profile.GuestSummary.StayHistory.Length > 0 ? profile.GuestSummary.StayHistory.ToList().Where(x => x.StayType == TypeOfStay.Future && x.StatusCode != "C").FirstOrDefault() : null;
@@ -38,14 +38,14 @@ namespace Wellato.Prompts
                 // IsNullOrEmpty is used here, so an address made only of spaces still counts as
                 // present.
                 if(profile.EmailAddresses.Length > 0 && !String.IsNullOrEmpty (profile.EmailAddresses[0].EmailAddress))
-                    i = 21;
+                    promptId = 21;
                 else if(profile.EmailAddresses.Length == 0 || String.IsNullOrEmpty (profile.EmailAddresses[0].EmailAddress))
-                    i = 22;
+                    promptId = 22;
             }
             catch (Exception e) {
                 throw new Exception("Error parsing rule Email_Rules ", e);
             }
-            return i;
+            return promptId;
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Wellato.Prompts
         /// </summary>
         public static int Evaluate(Profile profile, Group group)
         {
-            int i = -1;
+            int promptId = -1;
             try {
                 var email = profile.EmailAddresses.Length > 0 && !String.IsNullOrEmpty(profile.EmailAddresses[0].EmailAddress) ? profile.EmailAddresses[0].EmailAddress : null;
                 var latestCurrentOrFutureStay = profile.GuestSummary.StayHistory.Length > 0 ? profile.GuestSummary.StayHistory.ToList().Where(x => x.StayType == TypeOfStay.Future && x.StatusCode != "C").FirstOrDefault() : null;
@@ -35,12 +35,12 @@ namespace Wellato.Prompts
                 // matching stay exists. Any() is true for any non-empty value, whatever it holds.
                 // On null it throws, and the exception is wrapped with the rule name.
                 if(latestCurrentOrFutureStay != null && latestCurrentOrFutureStay.WellatoPropertyId == group.WellatoPropertyId && profile.VIPCode.Any())
-                    i = 29;
+                    promptId = 29;
             }
             catch (Exception e) {
                 throw new Exception("Error parsing rule Origami_Chicago_VIP_Rules ", e);
             }
-            return i;
+            return promptId;
         }
     }
 }

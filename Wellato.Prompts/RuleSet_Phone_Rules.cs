@@ -24,7 +24,7 @@ namespace Wellato.Prompts
         /// </summary>
         public static int Evaluate(Profile profile, Group group)
         {
-            int i = -1;
+            int promptId = -1;
             try {
                 var email = profile.EmailAddresses.Length > 0 && !String.IsNullOrEmpty(profile.EmailAddresses[0].EmailAddress) ? profile.EmailAddresses[0].EmailAddress : null;
                 var latestCurrentOrFutureStay = profile.GuestSummary.StayHistory.Length > 0 ? profile.GuestSummary.StayHistory.ToList().Where(x => x.StayType == TypeOfStay.Future && x.StatusCode != "C").FirstOrDefault() : null;
@@ -36,14 +36,14 @@ namespace Wellato.Prompts
                 // A missing list or an empty first number gives 23. The else branch is the exact
                 // complement and gives 24, so the result is never -1.
                 if(profile.PhoneNumbers.Length == 0 || String.IsNullOrEmpty(profile.PhoneNumbers[0].Phone))
-                    i = 23;
+                    promptId = 23;
                 else if(profile.PhoneNumbers.Length > 0 && !String.IsNullOrEmpty (profile.PhoneNumbers[0].Phone))
-                    i = 24;
+                    promptId = 24;
             }
             catch (Exception e) {
                 throw new Exception("Error parsing rule Phone_Rules ", e);
             }
-            return i;
+            return promptId;
         }
     }
 }

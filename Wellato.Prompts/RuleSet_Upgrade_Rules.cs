@@ -22,7 +22,7 @@ namespace Wellato.Prompts
         /// </summary>
         public static int Evaluate(Profile profile, Group group)
         {
-            int i = -1;
+            int promptId = -1;
             try {
                 var email = profile.EmailAddresses.Length > 0 && !String.IsNullOrEmpty(profile.EmailAddresses[0].EmailAddress) ? profile.EmailAddresses[0].EmailAddress : null;
                 // Takes the first future stay not in status "C", in the order StayHistory already
@@ -37,12 +37,12 @@ namespace Wellato.Prompts
                 // The room code must equal "EMPSK" exactly, and == on strings is case-sensitive.
                 // The stay's property must also equal the group's.
                 if(latestCurrentOrFutureStay != null && latestCurrentOrFutureStay.WellatoPropertyId == group.WellatoPropertyId && latestCurrentOrFutureStay.RoomType == "EMPSK")
-                    i = 35;
+                    promptId = 35;
             }
             catch (Exception e) {
                 throw new Exception("Error parsing rule Upgrade_Rules ", e);
             }
-            return i;
+            return promptId;
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Wellato.Prompts
         /// </summary>
         public static int Evaluate(Profile profile, Group group)
         {
-            int i = -1;
+            int promptId = -1;
             try {
                 var email = profile.EmailAddresses.Length > 0 && !String.IsNullOrEmpty(profile.EmailAddresses[0].EmailAddress) ? profile.EmailAddresses[0].EmailAddress : null;
                 var latestCurrentOrFutureStay = profile.GuestSummary.StayHistory.Length > 0 ? profile.GuestSummary.StayHistory.ToList().Where(x => x.StayType == TypeOfStay.Future && x.StatusCode != "C").FirstOrDefault() : null;
@@ -36,14 +36,14 @@ namespace Wellato.Prompts
                 var thisYearsBirthday = profile.Birthday.HasValue ? profile.Birthday.Value.AddYears(DateTime.Now.Year - profile.Birthday.Value.Year) : DateTime.MinValue;
 
                 if(!upcomingStays.Any(s => s.WellatoPropertyId == group.WellatoPropertyId))
-                    i = 19;
+                    promptId = 19;
                 else if (upcomingStays.Any(s => s.WellatoPropertyId == group.WellatoPropertyId))
-                    i = 20;
+                    promptId = 20;
             }
             catch (Exception e) {
                 throw new Exception("Error parsing rule Welcome_Rules ", e);
             }
-            return i;
+            return promptId;
         }
     }
 }
