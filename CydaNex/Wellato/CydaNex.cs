@@ -18,7 +18,7 @@ namespace Wellato
         readonly FirestoreDb m_FirebaseDb;
 
         const string c_TriggerCollection = "triggers";
-        const string c_TriggerTypeCollection = "phone";
+        const string c_TriggerTypeDocument = "phone";
 
         const string c_FirestoreDefaultWellatoCredentialPath = @"WellatoSv-service-account.json";
 
@@ -79,7 +79,7 @@ namespace Wellato
             DocumentReference clientRef = collRef.CreateDocument(clientId ?? m_ClientId);
             CollectionReference subscriberRef = clientRef.Collection(subscriberId2);
 
-            DocumentReference triggerTypeRef = subscriberRef.CreateDocument(c_TriggerTypeCollection);
+            DocumentReference triggerTypeRef = subscriberRef.CreateDocument(c_TriggerTypeDocument);
         }
 
         public void Unsubscribe(string subscriberId1, string subscriberId2, string clientId = null)
@@ -95,7 +95,7 @@ namespace Wellato
         DocumentReference GetTriggerDocument(string id1, string id2, string clientId = null)
         {
             // A null clientId falls back to the one given at construction.
-            return m_FirebaseDb.Collection(c_TriggerCollection).Document(clientId ?? m_ClientId).Collection(id2).Document(c_TriggerTypeCollection);
+            return m_FirebaseDb.Collection(c_TriggerCollection).Document(clientId ?? m_ClientId).Collection(id2).Document(c_TriggerTypeDocument);
         }
 
         static async Task DeleteCollection(CollectionReference collectionReference)
